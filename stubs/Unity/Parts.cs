@@ -1,0 +1,252 @@
+// Stand-in for the Unity engine's rendering, lights, physics, UI and images: plain data holders that keep
+// what the code sets. Raycasts find no hit; ImageConversion.LoadImage reads a PNG or JPEG's size.
+using System;
+using System.Collections.Generic;
+
+namespace UnityEngine
+{
+    public class Texture : Object
+    {
+        public int width, height;
+    }
+
+    public sealed class Texture2D : Texture
+    {
+        public Texture2D(int width, int height)
+        {
+            this.width = width;
+            this.height = height;
+        }
+    }
+
+    public sealed class Sprite : Object
+    {
+        public Texture2D texture;
+
+        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => new() { texture = texture, name = texture.name };
+    }
+
+    public static class ImageConversion
+    {
+        /// <summary>Takes the image's size from a PNG header or a JPEG frame; other bytes are refused.</summary>
+        public static bool LoadImage(Texture2D tex, byte[] data)
+        {
+            if (data.Length > 24 && data[0] == 0x89 && data[1] == 'P' && data[2] == 'N' && data[3] == 'G')
+            {
+                (tex.width, tex.height) = (BigEndian(data, 16, 4), BigEndian(data, 20, 4));
+                return true;
+            }
+            for (var i = 2; data.Length > 3 && data[0] == 0xFF && data[1] == 0xD8 && i + 8 < data.Length; i += 2 + BigEndian(data, i + 2, 2))
+            {
+                // A start-of-frame marker (0xC0 to 0xCF, except 0xC4, 0xC8 and 0xCC) holds the size.
+                if (data[i] == 0xFF && data[i + 1] >= 0xC0 && data[i + 1] <= 0xCF && data[i + 1] is not (0xC4 or 0xC8 or 0xCC))
+                {
+                    (tex.height, tex.width) = (BigEndian(data, i + 5, 2), BigEndian(data, i + 7, 2));
+                    return true;
+                }
+            }
+            return false;
+        }
+
+        private static int BigEndian(byte[] data, int at, int count)
+        {
+            var value = 0;
+            for (var i = 0; i < count; i++)
+            {
+                value = value << 8 | data[at + i];
+            }
+            return value;
+        }
+    }
+
+    public static class Shader
+    {
+        private static readonly Dictionary<string, int> Ids = new();
+
+        public static int PropertyToID(string name) =>
+            Ids.TryGetValue(name, out var id) ? id : Ids[name] = Ids.Count + 1;
+    }
+
+    public sealed class Material : Object
+    {
+        public Color color = Color.white;
+        public Texture mainTexture;
+        internal readonly HashSet<int> properties = new();
+        internal readonly HashSet<string> keywords = new();
+
+        internal Material(string name, params string[] propertyNames)
+        {
+            this.name = name;
+            foreach (var property in propertyNames)
+            {
+                properties.Add(Shader.PropertyToID(property));
+            }
+        }
+
+        public Material(Material source)
+        {
+            name = source.name;
+            color = source.color;
+            mainTexture = source.mainTexture;
+            properties.UnionWith(source.properties);
+            keywords.UnionWith(source.keywords);
+        }
+
+        public bool HasProperty(int nameID) => properties.Contains(nameID);
+        public void EnableKeyword(string keyword) => keywords.Add(keyword);
+        public bool IsKeywordEnabled(string keyword) => keywords.Contains(keyword);
+    }
+
+    public sealed class MaterialPropertyBlock
+    {
+        internal readonly Dictionary<int, Color> colors = new();
+
+        public void SetColor(int nameID, Color value) => colors[nameID] = value;
+        public Color GetColor(int nameID) => colors.TryGetValue(nameID, out var value) ? value : default;
+    }
+
+    public class Renderer : Component
+    {
+        [SerializeField] private Material[] materials = Array.Empty<Material>();
+        private readonly MaterialPropertyBlock block = new();
+
+        public Material[] sharedMaterials
+        {
+            get => (Material[])materials.Clone();
+            set => materials = (Material[])value.Clone();
+        }
+
+        public void GetPropertyBlock(MaterialPropertyBlock properties) => Copy(block, properties);
+
+        public void SetPropertyBlock(MaterialPropertyBlock properties) => Copy(properties, block);
+
+        private static void Copy(MaterialPropertyBlock from, MaterialPropertyBlock to)
+        {
+            to.colors.Clear();
+            foreach (var (id, value) in from.colors)
+            {
+                to.colors[id] = value;
+            }
+        }
+    }
+
+    public sealed class MeshRenderer : Renderer
+    {
+    }
+
+    public sealed class SkinnedMeshRenderer : Renderer
+    {
+    }
+
+    public enum LightType
+    {
+        Spot,
+        Directional,
+        Point,
+    }
+
+    public enum LightShadows
+    {
+        None,
+        Hard,
+        Soft,
+    }
+
+    public sealed class Light : Behaviour
+    {
+        public LightType type;
+        public Color color;
+        public float range;
+        public float intensity;
+        public LightShadows shadows;
+    }
+
+    public class Collider : Component
+    {
+        public bool isTrigger;
+    }
+
+    public sealed class BoxCollider : Collider
+    {
+        public Vector3 size = Vector3.one;
+
+        /// <summary>Whether a world point lies in the box, widened by a margin.</summary>
+        internal bool Contains(Vector3 point, float margin)
+        {
+            var local = Quaternion.Inverse(transform.rotation) * (point - transform.position);
+            var half = Vector3.Scale(size, transform.lossyScale) / 2f;
+            return Math.Abs(local.x) <= half.x + margin && Math.Abs(local.y) <= half.y + margin && Math.Abs(local.z) <= half.z + margin;
+        }
+    }
+
+    public sealed class Rigidbody : Component
+    {
+    }
+
+    public struct RaycastHit
+    {
+        public Vector3 point;
+    }
+
+    public static class Physics
+    {
+        public static void SyncTransforms()
+        {
+        }
+
+        /// <summary>There is no collision world here: a ray hits nothing.</summary>
+        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance, int layerMask)
+        {
+            hitInfo = default;
+            return false;
+        }
+    }
+
+    public static class LayerMask
+    {
+        private static readonly string[] Layers =
+            ["Default", "TransparentFX", "Ignore Raycast", "", "Water", "UI", "", "", "effect", "character", "piece", "terrain", "item", "ghost", "character_trigger", "static_solid", "Default_small"];
+
+        public static int NameToLayer(string layerName) => Array.IndexOf(Layers, layerName);
+
+        public static int GetMask(params string[] layerNames)
+        {
+            var mask = 0;
+            foreach (var name in layerNames)
+            {
+                mask |= NameToLayer(name) is var layer and >= 0 ? 1 << layer : 0;
+            }
+            return mask;
+        }
+    }
+}
+
+namespace UnityEngine.UI
+{
+    public sealed class Image : Behaviour
+    {
+        public Sprite sprite;
+        public bool preserveAspect;
+    }
+}
+
+namespace TMPro
+{
+    public enum TextAlignmentOptions
+    {
+        Left,
+        Center,
+        Right,
+    }
+
+    public class TMP_Text : UnityEngine.Behaviour
+    {
+        public string text;
+        public TextAlignmentOptions alignment;
+        public float fontSize;
+    }
+
+    public sealed class TextMeshProUGUI : TMP_Text
+    {
+    }
+}
