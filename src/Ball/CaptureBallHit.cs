@@ -162,8 +162,8 @@ internal static class CaptureBallHit
         // against the guardian limit.
         bool capture = prefab.GetComponent<Tameable>() == null;
         var decision = ReleaseRules.Decide(anchored, now, ReleaseConfig.CooldownSeconds,
-            captureGuardian: capture,
-            guardianCount: capture ? Guardians.CountNear(position, ReleaseConfig.GuardianRadius) : 0,
+            becomesGuardian: capture,
+            guardiansNearby: capture ? Guardians.CountNear(position, ReleaseConfig.GuardianRadius) : 0,
             ReleaseConfig.GuardianLimit);
         if (decision.Block == ReleaseBlock.Cooldown)
         {

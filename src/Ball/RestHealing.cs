@@ -35,3 +35,16 @@ public static class RestHealing
         return contents with { Health = health };
     }
 }
+
+/// <summary>
+/// The resting time between two ticks. Only the owner of a ball that holds a creature and rests
+/// banks the time since the last tick; the first tick, or a clock that went back, banks none. The
+/// last tick always moves to now, so time out of warmth or on another peer is never banked.
+/// </summary>
+public static class RestClock
+{
+    public readonly record struct Tick(double? LastTick, double Elapsed);
+
+    public static Tick Advance(double? lastTick, double now, bool owner, bool hasContents, bool resting) =>
+        new(now, owner && hasContents && resting && lastTick is { } last && now > last ? now - last : 0);
+}

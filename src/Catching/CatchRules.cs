@@ -12,7 +12,8 @@ namespace CreaturesCatch.Catching
         Summoned,
         Excluded,
         Dead,
-        TooHealthy
+        TooHealthy,
+        Gone
     }
 
     public enum CatchOutcome

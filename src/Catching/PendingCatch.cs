@@ -1,5 +1,12 @@
 namespace CreaturesCatch.Catching
 {
+    public enum ReplyAction
+    {
+        Ignore,
+        ApplyToBall,
+        SpawnFilledBall
+    }
+
     /// <summary>
     /// A throw, from the moment the ball hits a creature to the moment the catch
     /// resolves. Stored on the ball's ZDO, which is what ties the two together.

@@ -1,5 +1,8 @@
 namespace CreaturesCatch.Text;
 
+/// <summary>Looks a text up by key and fills its $1..$n slots with the words.</summary>
+public delegate string Localizer(string key, params string[] words);
+
 internal static class GameText
 {
     /// <summary>

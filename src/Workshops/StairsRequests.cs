@@ -1,5 +1,13 @@
 namespace CreaturesCatch.Workshops;
 
+public enum StairsAction
+{
+    Teleport,
+    Create,
+    Wait,
+    Refuse,
+}
+
 public static class StairsRequests
 {
     /// <summary>

@@ -95,6 +95,28 @@ public static class WorkshopLevels
         return arrival;
     }
 
+    /// <summary>
+    /// A newly generated vanilla dungeon of one of the themes is, at the configured chance, one of
+    /// Sigrun's workshops: her stairs down to level 2 stand in its farthest room.
+    /// </summary>
+    [HarmonyPatch(typeof(DungeonGenerator), nameof(DungeonGenerator.Generate), typeof(int), typeof(ZoneSystem.SpawnMode))]
+    private static class WorkshopEntrance
+    {
+        private static void Postfix(DungeonGenerator __instance, int seed, ZoneSystem.SpawnMode mode)
+        {
+            var theme = WorkshopRules.ThemeFor(__instance.name);
+            var rooms = __instance.GetComponentsInChildren<Room>();
+            if (theme is null || rooms.Length == 0 || !WorkshopRules.IsWorkshop(seed, WorkshopConfig.Chance))
+            {
+                return;
+            }
+
+            var far = Farthest(rooms, Entrance(rooms));
+            WorkshopStairs.Spawn(Floor(far.transform.position), far.transform.rotation, down: true, 1, Vector3.zero,
+                __instance.transform.position, theme, ghost: mode == ZoneSystem.SpawnMode.Ghost);
+        }
+    }
+
     internal static Room Entrance(Room[] rooms) =>
         rooms.FirstOrDefault(r => r.m_entrance) ?? rooms[0];
 

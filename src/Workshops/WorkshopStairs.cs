@@ -58,7 +58,7 @@ public sealed class WorkshopStairs : MonoBehaviour, Hoverable, Interactable
         {
             return;
         }
-        view.Register<long>(CreateRpc, RPC_Create);
+        view.Register(CreateRpc, RPC_Create);
         // Only up stairs get a blocking wall behind them.
         if (view.GetZDO().GetInt(KindKey, Down) == Up)
         {

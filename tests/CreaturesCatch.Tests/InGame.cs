@@ -1,0 +1,68 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using BepInEx.Bootstrap;
+using BepInEx.Configuration;
+using UnityEngine;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace CreaturesCatch.Tests;
+
+/// <summary>
+/// The stand-in game with the plugin loaded as the host loads it, once per run; every test gets a new
+/// world, the mod's settings at their defaults and a seeded Random.
+/// </summary>
+public abstract class InGame
+{
+    static InGame()
+    {
+        GameHost.Boot();
+        Chainloader.Initialize(Path.Combine(Path.GetTempPath(), "CreaturesCatch.Tests", Guid.NewGuid().ToString("N")));
+        Chainloader.Start(typeof(Jotunn.Main).Assembly, typeof(Plugin).Assembly);
+    }
+
+    protected InGame()
+    {
+        foreach (var key in Config.Keys.ToArray())
+        {
+            Config[key].BoxedValue = Config[key].DefaultValue;
+        }
+        GameHost.StartWorld();
+        UnityEngine.Random.InitState(7);
+    }
+
+    protected static ConfigFile Config => Chainloader.PluginInfos[Plugin.PluginId].Instance.Config;
+
+    protected static Player Player => Player.m_localPlayer;
+
+    protected static List<string> Messages => MessageHud.instance.m_centerMessages;
+
+    protected static void Set<T>(string section, string key, T value) =>
+        ((ConfigEntry<T>)Config[new ConfigDefinition(section, key)]).Value = value;
+
+    protected static T Spawn<T>(string prefab, Vector3 position) =>
+        UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab(prefab), position, Quaternion.identity).GetComponent<T>();
+
+    /// <summary>The player throws the item at the target (or straight ahead) and the flight runs out.</summary>
+    protected static void Throw(ItemDrop.ItemData item, Character target = null)
+    {
+        Player.EquipItem(item);
+        Player.StartAttack(target, false);
+        Engine.Run(5f);
+    }
+
+    /// <summary>Dropped capture balls in the world.</summary>
+    protected static List<ItemDrop> Balls() =>
+        ((List<ItemDrop>)HarmonyLib.AccessTools.Field(typeof(ItemDrop), "s_instances").GetValue(null))
+            .Where(d => d != null && d.name.StartsWith(Ball.CaptureBallItem.ItemName)).ToList();
+
+    /// <summary>Puts one of the item in the player's inventory and returns it.</summary>
+    protected static ItemDrop.ItemData Give(string prefab)
+    {
+        Player.GetInventory().AddItem(ZNetScene.instance.GetPrefab(prefab), 1);
+        return Player.GetInventory().GetAllItems().Last(i => i.m_dropPrefab.name == prefab);
+    }
+}
