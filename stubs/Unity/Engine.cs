@@ -182,10 +182,18 @@ namespace UnityEngine
                 {
                     DestroyNow(child.gameObject);
                 }
-                foreach (var component in go.components.ToArray())
+                // Every script hears OnDestroy while the object's other parts still stand, as in Unity.
+                var parts = go.components.ToArray();
+                foreach (var awake in parts.OfType<MonoBehaviour>().Where(s => s.awoken))
                 {
-                    DestroyNow(component);
+                    Send(awake, "OnDestroy");
                 }
+                foreach (var each in parts)
+                {
+                    scripts.Remove(each as MonoBehaviour);
+                    each.destroyed = true;
+                }
+                go.components.Clear();
                 go.transform.parentTransform?.children.Remove(go.transform);
                 go.destroyed = true;
                 liveObjects.Remove(go);

@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using BepInEx.Bootstrap;
 using BepInEx.Configuration;
+using BepInEx.Logging;
 using UnityEngine;
 using Xunit;
 
@@ -22,6 +23,19 @@ public abstract class InGame
         GameHost.Boot();
         Chainloader.Initialize(Path.Combine(Path.GetTempPath(), "CreaturesCatch.Tests", Guid.NewGuid().ToString("N")));
         Chainloader.Start(typeof(Jotunn.Main).Assembly, typeof(Plugin).Assembly);
+        BepInEx.Logging.Logger.Listeners.Add(new Recorder());
+    }
+
+    /// <summary>Every log line of the current test.</summary>
+    protected static List<string> Logs { get; } = new();
+
+    private sealed class Recorder : ILogListener
+    {
+        public void LogEvent(object sender, LogEventArgs eventArgs) => Logs.Add(eventArgs.ToString());
+
+        public void Dispose()
+        {
+        }
     }
 
     protected InGame()
@@ -32,6 +46,7 @@ public abstract class InGame
         }
         GameHost.StartWorld();
         UnityEngine.Random.InitState(7);
+        Logs.Clear();
     }
 
     protected static ConfigFile Config => Chainloader.PluginInfos[Plugin.PluginId].Instance.Config;
