@@ -37,6 +37,9 @@ public sealed class LoadTests : InGame
 
         Assert.Equal(1f, Catching.CatchConfig.Current.HealthThreshold);
         Assert.Equal(0.5f, Catching.CatchConfig.Current.BreakChance);
+
+        Set("Loot", "ChestChances", "Meadows:5,Narnia:3");
+        Assert.Contains(Logs, line => line.Contains("Loot.ChestChances: unknown biome 'Narnia' is ignored."));
     }
 
     [Fact]
