@@ -13,6 +13,10 @@ public sealed class LoadTests : InGame
     [Fact]
     public void PluginBindsEverySectionAndRegistersItsPrefabsItemsAndRecipe()
     {
+        // The log line follows PatchAll, which throws on a patch whose target is missing.
+        var log = File.ReadAllText(Path.Combine(BepInEx.Paths.BepInExRootPath, "LogOutput.log"));
+        Assert.Contains("Creatures Catch loaded.", log);
+        Assert.DoesNotContain("Error", log);
         var text = File.ReadAllText(Config.ConfigFilePath);
         foreach (var section in new[] { "Catching", "Resting", "Releasing", "Guardians", "Loot", "Crafting", "Workshops" })
         {
