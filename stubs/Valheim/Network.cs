@@ -1,7 +1,8 @@
 // Stand-in for the game's networking, in one process with one peer: ZDOs hold an object's shared state by
 // stable hash, ZNetView binds an object to its ZDO and delivers RPCs serialized through ZPackage, ZRoutedRpc
-// delivers routed RPCs, ZNetScene holds the prefabs, destroys objects with their ZDO and re-creates the
-// object of a ZDO that has none (a zone waking, a ghost-spawned object), and ZNet keeps the world clock.
+// delivers routed RPCs, ZNetScene holds the prefabs, finds the object of a ZDO, destroys objects with their
+// ZDO and re-creates the object of a ZDO that has none (a zone waking, a ghost-spawned object), and ZNet keeps
+// the world clock.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -388,6 +389,9 @@ public sealed class ZNetScene : MonoBehaviour
     public GameObject GetPrefab(string name) => GetPrefab(name.GetStableHashCode());
 
     public GameObject GetPrefab(int hash) => m_namedPrefabs.TryGetValue(hash, out var prefab) ? prefab : null;
+
+    /// <summary>The object made from the ZDO, or null while it has none.</summary>
+    public GameObject FindInstance(ZDO zdo) => m_instances.TryGetValue(zdo, out var view) && view != null ? view.gameObject : null;
 
     /// <summary>Destroys an object and, where this peer owns it, its ZDO.</summary>
     public void Destroy(GameObject go)

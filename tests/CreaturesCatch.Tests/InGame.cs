@@ -74,6 +74,15 @@ public abstract class InGame
         ((List<ItemDrop>)HarmonyLib.AccessTools.Field(typeof(ItemDrop), "s_instances").GetValue(null))
             .Where(d => d != null && d.name.StartsWith(Ball.CaptureBallItem.ItemName)).ToList();
 
+    /// <summary>Unloads the object and lets the scene make it again from its ZDO, as a zone reloading does.</summary>
+    protected static T Reload<T>(Component component)
+    {
+        var zdo = component.GetComponent<ZNetView>().GetZDO();
+        UnityEngine.Object.DestroyImmediate(component.gameObject);
+        Engine.Step();
+        return ZNetScene.instance.FindInstance(zdo).GetComponent<T>();
+    }
+
     /// <summary>Puts one of the item in the player's inventory and returns it.</summary>
     protected static ItemDrop.ItemData Give(string prefab)
     {
