@@ -95,11 +95,7 @@ public sealed class ReleaseTests : InGame
         wild.Damage(hit);
         Assert.Equal(20f, hit.GetTotalDamage());
 
-        var zdo = guardian.GetComponent<ZNetView>().GetZDO();
-        Object.DestroyImmediate(guardian.gameObject);
-        Engine.Step();
-        var woken = Character.GetAllCharacters().Single(c => c.GetComponent<ZNetView>().GetZDO() == zdo);
-        Assert.True(Guardians.IsGuardian(woken));
+        Assert.True(Guardians.IsGuardian(Reload<Character>(guardian)));
     }
 
     [Fact]
