@@ -137,10 +137,13 @@ public sealed class RoomConnection : MonoBehaviour
     public bool m_entrance;
 }
 
-/// <summary>Lays out a seeded chain of rooms from an entrance, with end caps off to the side.</summary>
+/// <summary>
+/// Lays out a seeded chain of rooms from an entrance, with end caps off to the side. As in the game, rooms go only on
+/// free spots inside the zone box (m_zoneSize) around the generator; a chain that finds no free spot ends early.
+/// </summary>
 public sealed class DungeonGenerator : MonoBehaviour
 {
-    private const float RoomSpacing = 16f;
+    private const float RoomSpacing = 8f;
 
     public int m_minRooms = 3;
     public int m_maxRooms = 8;
@@ -165,7 +168,15 @@ public sealed class DungeonGenerator : MonoBehaviour
         var rooms = m_rooms.Select(r => r.GetComponent<Room>()).ToArray();
         var normal = rooms.Where(r => !r.m_entrance && !r.m_endCap).ToArray();
         var endCaps = rooms.Where(r => r.m_endCap).ToArray();
-        Place(rooms.First(r => r.m_entrance), Vector3.zero);
+        var taken = new HashSet<(int, int)>();
+        bool Free(Vector3 local) => Math.Abs(local.x) < m_zoneSize.x / 2 - RoomSpacing / 2 && Math.Abs(local.z) < m_zoneSize.z / 2 - RoomSpacing / 2
+            && !taken.Contains(((int)MathF.Round(local.x), (int)MathF.Round(local.z)));
+        void Put(Room room, Vector3 local)
+        {
+            taken.Add(((int)MathF.Round(local.x), (int)MathF.Round(local.z)));
+            Place(room, local);
+        }
+        Put(rooms.First(r => r.m_entrance), Vector3.zero);
         var at = Vector3.zero;
         var heading = Vector3.forward;
         for (var placed = 1; placed < random.Next(m_minRooms, m_maxRooms + 1); placed++)
@@ -173,15 +184,25 @@ public sealed class DungeonGenerator : MonoBehaviour
             var side = new Vector3(heading.z, 0f, -heading.x) * (random.Next(2) == 0 ? 1f : -1f);
             if (placed > 1 && endCaps.Length > 0 && random.NextDouble() < 0.25)
             {
-                Place(endCaps[random.Next(endCaps.Length)], at + side * RoomSpacing);
+                if (Free(at + side * RoomSpacing))
+                {
+                    Put(endCaps[random.Next(endCaps.Length)], at + side * RoomSpacing);
+                }
                 continue;
             }
             if (placed > 1 && random.NextDouble() < 0.3)
             {
                 heading = side;
             }
+            // The zone's wall or a placed room turns the chain aside.
+            var ways = new[] { heading, side, -side }.Where(way => Free(at + way * RoomSpacing)).ToArray();
+            if (ways.Length == 0)
+            {
+                break;
+            }
+            heading = ways[0];
             at += heading * RoomSpacing;
-            Place(normal[random.Next(normal.Length)], at);
+            Put(normal[random.Next(normal.Length)], at);
         }
     }
 
