@@ -179,7 +179,8 @@ public sealed class DungeonGenerator : MonoBehaviour
         Put(rooms.First(r => r.m_entrance), Vector3.zero);
         var at = Vector3.zero;
         var heading = Vector3.forward;
-        for (var placed = 1; placed < random.Next(m_minRooms, m_maxRooms + 1); placed++)
+        var count = random.Next(m_minRooms, m_maxRooms + 1);
+        for (var placed = 1; placed < count; placed++)
         {
             var side = new Vector3(heading.z, 0f, -heading.x) * (random.Next(2) == 0 ? 1f : -1f);
             if (placed > 1 && endCaps.Length > 0 && random.NextDouble() < 0.25)
