@@ -319,7 +319,7 @@ namespace UnityEngine
                 copy = list;
                 return true;
             }
-            if ((value.GetType().Attributes & TypeAttributes.Serializable) != 0 && value is not Delegate)
+            if (value.GetType().IsDefined(typeof(SerializableAttribute), false) && value is not Delegate)
             {
                 copy = Activator.CreateInstance(value.GetType(), true);
                 CopyFields(value, copy, copies);
