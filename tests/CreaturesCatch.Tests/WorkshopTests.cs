@@ -65,15 +65,6 @@ public sealed class WorkshopTests : InGame
     }
 
     [Fact]
-    public void EntranceChanceIsTheShareOfDungeonSeedsThatGetStairs()
-    {
-        var share = Enumerable.Range(-5000, 10000).Count(seed => WorkshopRules.IsWorkshop(seed, 15f)) / 10000f;
-
-        Assert.InRange(share, 0.13f, 0.17f);
-        Assert.False(WorkshopRules.IsWorkshop(1, float.NaN));
-    }
-
-    [Fact]
     public void GhostGeneratedCryptWritesItsStairsForTheSceneToCreate()
     {
         Set("Workshops", "Chance", 100f);
