@@ -204,7 +204,6 @@ public sealed class ZDO
     public void SetOwner(long uid) => owner = uid;
     public bool IsOwner() => owner == ZDOMan.GetSessionID();
     public Vector3 GetPosition() => position;
-    public void SetPosition(Vector3 value) => position = value;
     public int GetPrefab() => prefab;
 
     public void Set(int hash, int value) => values[hash] = value;
@@ -218,7 +217,6 @@ public sealed class ZDO
     private T Get<T>(int hash, T defaultValue) => values.TryGetValue(hash, out var value) && value is T typed ? typed : defaultValue;
 
     public int GetInt(int hash, int defaultValue = 0) => Get(hash, defaultValue);
-    public long GetLong(int hash, long defaultValue = 0) => Get(hash, defaultValue);
     public float GetFloat(int hash, float defaultValue = 0f) => Get(hash, defaultValue);
     public bool GetBool(int hash, bool defaultValue = false) => Get(hash, defaultValue ? 1 : 0) != 0;
     public string GetString(int hash, string defaultValue = "") => Get(hash, defaultValue);
@@ -314,8 +312,6 @@ public sealed class ZNetView : MonoBehaviour
     public void Register(string name, Action<long> handler) => m_functions.Register(name, handler);
 
     public void Register<T>(string name, Action<long, T> handler) => m_functions.Register(name, handler);
-
-    public void Register<T, U>(string name, Action<long, T, U> handler) => m_functions.Register(name, handler);
 
     /// <summary>Reaches the handler on the owner's object; here every peer is this one.</summary>
     public void InvokeRPC(string method, params object[] parameters) => m_functions.Invoke(ZDOMan.GetSessionID(), method, parameters);
