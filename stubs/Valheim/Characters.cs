@@ -226,7 +226,6 @@ public class Humanoid : Character
             return false;
         }
         var item = drop.m_itemData.Clone();
-        item.m_dropPrefab ??= ObjectDB.instance.GetItemPrefab(Utils.GetPrefabName(go));
         if (!m_inventory.AddItem(item))
         {
             return false;

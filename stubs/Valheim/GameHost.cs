@@ -199,8 +199,9 @@ public static class GameHost
         {
             var entrance = Engine.Asset(theme + "_entrance", typeof(Room));
             entrance.GetComponent<Room>().m_entrance = true;
-            Child(entrance, "door", new Transform(), typeof(RoomConnection)).GetComponent<RoomConnection>().m_entrance = true;
-            entrance.transform.GetChild(0).localPosition = new Vector3(0f, 0f, -6f);
+            var door = Child(entrance, "door", new Transform(), typeof(RoomConnection));
+            door.GetComponent<RoomConnection>().m_entrance = true;
+            door.transform.localPosition = new Vector3(0f, 0f, -6f);
             var room = Engine.Asset(theme + "_room", typeof(Room));
             var spawner = Child(room, "spawner", new Transform(), typeof(CreatureSpawner)).GetComponent<CreatureSpawner>();
             spawner.m_creaturePrefab = Prefabs.First(p => p.name == creature);

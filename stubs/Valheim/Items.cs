@@ -62,6 +62,26 @@ public sealed class ItemDrop : MonoBehaviour, Hoverable, Interactable
             return copy;
         }
 
+        /// <summary>Custom data on the wire: a count, then that many key and value strings.</summary>
+        internal void WriteCustomData(ZPackage package)
+        {
+            package.Write(m_customData.Count);
+            foreach (var (key, value) in m_customData)
+            {
+                package.Write(key);
+                package.Write(value);
+            }
+        }
+
+        internal void ReadCustomData(ZPackage package)
+        {
+            m_customData = new Dictionary<string, string>();
+            for (var count = package.ReadInt(); count > 0; count--)
+            {
+                m_customData[package.ReadString()] = package.ReadString();
+            }
+        }
+
         [MethodImpl(MethodImplOptions.NoInlining)]
         public Sprite GetIcon() => m_shared.m_icons.Length == 0 ? null : m_shared.m_icons[Math.Clamp(m_variant, 0, m_shared.m_icons.Length - 1)];
 
@@ -111,12 +131,7 @@ public sealed class ItemDrop : MonoBehaviour, Hoverable, Interactable
         zdo.Set(ZDOVars.s_quality, m_itemData.m_quality);
         zdo.Set(ZDOVars.s_variant, m_itemData.m_variant);
         var package = new ZPackage();
-        package.Write(m_itemData.m_customData.Count);
-        foreach (var (key, value) in m_itemData.m_customData)
-        {
-            package.Write(key);
-            package.Write(value);
-        }
+        m_itemData.WriteCustomData(package);
         zdo.Set(ZDOVars.s_dataCount, package.GetArray());
     }
 
@@ -126,11 +141,10 @@ public sealed class ItemDrop : MonoBehaviour, Hoverable, Interactable
         m_itemData.m_stack = zdo.GetInt(ZDOVars.s_stack, m_itemData.m_stack);
         m_itemData.m_quality = zdo.GetInt(ZDOVars.s_quality, 1);
         m_itemData.m_variant = zdo.GetInt(ZDOVars.s_variant);
-        m_itemData.m_customData = new Dictionary<string, string>();
-        var package = new ZPackage(zdo.GetByteArray(ZDOVars.s_dataCount, Array.Empty<byte>()));
-        for (var count = package.GetArray().Length > 0 ? package.ReadInt() : 0; count > 0; count--)
+        var saved = zdo.GetByteArray(ZDOVars.s_dataCount);
+        if (saved != null)
         {
-            m_itemData.m_customData[package.ReadString()] = package.ReadString();
+            m_itemData.ReadCustomData(new ZPackage(saved));
         }
     }
 
@@ -153,7 +167,6 @@ public sealed class ItemDrop : MonoBehaviour, Hoverable, Interactable
     {
         var drop = Instantiate(item.m_dropPrefab, position, rotation).GetComponent<ItemDrop>();
         drop.m_itemData = item.Clone();
-        drop.m_itemData.m_dropPrefab = item.m_dropPrefab;
         if (amount > 0)
         {
             drop.m_itemData.m_stack = amount;
@@ -411,12 +424,7 @@ public sealed class Inventory
             package.Write(item.m_stack);
             package.Write(item.m_quality);
             package.Write(item.m_cheated);
-            package.Write(item.m_customData.Count);
-            foreach (var (key, value) in item.m_customData)
-            {
-                package.Write(key);
-                package.Write(value);
-            }
+            item.WriteCustomData(package);
         }
     }
 
@@ -428,12 +436,8 @@ public sealed class Inventory
             var prefab = ObjectDB.instance.GetItemPrefab(package.ReadString());
             var item = prefab != null ? prefab.GetComponent<ItemDrop>().m_itemData.Clone() : new ItemDrop.ItemData();
             item.m_dropPrefab = prefab;
-            item.m_customData = new Dictionary<string, string>();
             (item.m_stack, item.m_quality, item.m_cheated) = (package.ReadInt(), package.ReadInt(), package.ReadBool());
-            for (var data = package.ReadInt(); data > 0; data--)
-            {
-                item.m_customData[package.ReadString()] = package.ReadString();
-            }
+            item.ReadCustomData(package);
             if (prefab != null)
             {
                 m_inventory.Add(item);

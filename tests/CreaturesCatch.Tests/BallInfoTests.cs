@@ -14,12 +14,8 @@ public sealed class BallInfoTests : InGame
     private static double Hour => EnvMan.instance.m_dayLengthSec / 24.0;
 
     /// <summary>A ball in the player's inventory holding a boar of the given health out of 10.</summary>
-    private static ItemDrop.ItemData FullBall(float health, int level = 3, string name = null, double? filledAt = null)
-    {
-        var item = Give(CaptureBallItem.ItemName);
-        BallData.Write(item.m_customData, new BallContents("Boar", level, health, 10f, filledAt, name));
-        return item;
-    }
+    private static ItemDrop.ItemData FullBall(float health, int level = 3, string name = null, double? filledAt = null) =>
+        GiveBall(new BallContents("Boar", level, health, 10f, filledAt, name));
 
     private static ItemDrop Drop(ItemDrop.ItemData item, Vector3 at) =>
         ItemDrop.DropItem(item, 0, at, Quaternion.identity);

@@ -69,10 +69,22 @@ public abstract class InGame
         Engine.Run(5f);
     }
 
+    /// <summary>The components of the type on every live object.</summary>
+    protected static T[] Live<T>() where T : Component =>
+        ((List<GameObject>)HarmonyLib.AccessTools.Field(typeof(Engine), "liveObjects").GetValue(null))
+            .Select(go => go.GetComponent<T>()).Where(c => c != null).ToArray();
+
     /// <summary>Dropped capture balls in the world.</summary>
     protected static List<ItemDrop> Balls() =>
-        ((List<ItemDrop>)HarmonyLib.AccessTools.Field(typeof(ItemDrop), "s_instances").GetValue(null))
-            .Where(d => d != null && d.name.StartsWith(Ball.CaptureBallItem.ItemName)).ToList();
+        Live<ItemDrop>().Where(d => d.name.StartsWith(Ball.CaptureBallItem.ItemName)).ToList();
+
+    /// <summary>Puts a capture ball holding the contents in the player's inventory and returns it.</summary>
+    protected static ItemDrop.ItemData GiveBall(Ball.BallContents contents)
+    {
+        var ball = Give(Ball.CaptureBallItem.ItemName);
+        Ball.BallData.Write(ball.m_customData, contents);
+        return ball;
+    }
 
     /// <summary>Unloads the object and lets the scene make it again from its ZDO, as a zone reloading does.</summary>
     protected static T Reload<T>(Component component)

@@ -9,12 +9,8 @@ namespace CreaturesCatch.Tests;
 public sealed class ReleaseTests : InGame
 {
     /// <summary>A ball holding the creature, filled the given seconds ago, in the player's hands.</summary>
-    private static ItemDrop.ItemData Full(BallContents contents, double filledAgo = 3600)
-    {
-        var ball = Give(CaptureBallItem.ItemName);
-        BallData.Write(ball.m_customData, contents with { FilledAt = ZNet.instance.GetTimeSeconds() - filledAgo });
-        return ball;
-    }
+    private static ItemDrop.ItemData Full(BallContents contents, double filledAgo = 3600) =>
+        GiveBall(contents with { FilledAt = ZNet.instance.GetTimeSeconds() - filledAgo });
 
     private static T Released<T>(string prefab) =>
         Character.GetAllCharacters().Single(c => c.name.StartsWith(prefab)).GetComponent<T>();

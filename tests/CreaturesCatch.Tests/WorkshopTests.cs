@@ -1,9 +1,7 @@
 using System;
-using System.Collections.Generic;
 using System.Linq;
 using CreaturesCatch.Ball;
 using CreaturesCatch.Workshops;
-using HarmonyLib;
 using TMPro;
 using UnityEngine;
 using Xunit;
@@ -211,10 +209,6 @@ public sealed class WorkshopTests : InGame
         stairs.Interact(Player, false, false);
         Engine.Run(2.1f);
     }
-
-    private static T[] Live<T>() where T : Component =>
-        ((List<GameObject>)AccessTools.Field(typeof(Engine), "liveObjects").GetValue(null))
-            .Select(go => go.GetComponent<T>()).Where(c => c != null).ToArray();
 
     private static WorkshopStairs[] Stairs() => Live<WorkshopStairs>();
 
