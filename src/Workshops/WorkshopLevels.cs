@@ -106,7 +106,9 @@ public static class WorkshopLevels
         {
             var theme = WorkshopRules.ThemeFor(__instance.name);
             var rooms = __instance.GetComponentsInChildren<Room>();
-            if (theme is null || rooms.Length == 0 || !WorkshopRules.IsWorkshop(seed, WorkshopConfig.Chance))
+            // A client's later load generates the dungeon again; its stairs were placed the first time.
+            if (mode == ZoneSystem.SpawnMode.Client || theme is null || rooms.Length == 0
+                || !WorkshopRules.IsWorkshop(seed, WorkshopConfig.Chance))
             {
                 return;
             }

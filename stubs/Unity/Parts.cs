@@ -1,7 +1,8 @@
 // Stand-in for the Unity engine's rendering, lights, physics, UI and images: plain data holders that keep
-// what the code sets. Raycasts find no hit; ImageConversion.LoadImage reads a PNG or JPEG's size.
+// what the code sets. Raycasts test the live box colliders; ImageConversion.LoadImage reads a PNG or JPEG's size.
 using System;
 using System.Collections.Generic;
+using System.Linq;
 
 namespace UnityEngine
 {
@@ -177,6 +178,32 @@ namespace UnityEngine
             var half = Vector3.Scale(size, transform.lossyScale) / 2f;
             return Math.Abs(local.x) <= half.x + margin && Math.Abs(local.y) <= half.y + margin && Math.Abs(local.z) <= half.z + margin;
         }
+
+        /// <summary>Whether a ray enters the box within the distance, and how far along it; 0 when it starts inside.</summary>
+        internal bool Hit(Vector3 origin, Vector3 direction, float maxDistance, out float distance)
+        {
+            var inverse = Quaternion.Inverse(transform.rotation);
+            var from = inverse * (origin - transform.position);
+            var along = inverse * direction;
+            var half = Vector3.Scale(size, transform.lossyScale) / 2f;
+            float near = 0f, far = maxDistance;
+            foreach (var (o, d, h) in new[] { (from.x, along.x, half.x), (from.y, along.y, half.y), (from.z, along.z, half.z) })
+            {
+                if (MathF.Abs(d) < 1e-6f)
+                {
+                    if (MathF.Abs(o) > h)
+                    {
+                        distance = 0f;
+                        return false;
+                    }
+                    continue;
+                }
+                var (t1, t2) = ((-h - o) / d, (h - o) / d);
+                (near, far) = (MathF.Max(near, MathF.Min(t1, t2)), MathF.Min(far, MathF.Max(t1, t2)));
+            }
+            distance = near;
+            return near <= far;
+        }
     }
 
     public sealed class Rigidbody : Component
@@ -194,11 +221,22 @@ namespace UnityEngine
         {
         }
 
-        /// <summary>There is no collision world here: a ray hits nothing.</summary>
+        /// <summary>
+        /// The nearest live box collider on the mask's layers that the ray enters within the distance.
+        /// As in Unity, a ray that starts inside a collider does not hit it.
+        /// </summary>
         public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance, int layerMask)
         {
-            hitInfo = default;
-            return false;
+            var nearest = float.PositiveInfinity;
+            foreach (var go in Engine.liveObjects.Where(go => (layerMask & 1 << go.layer) != 0 && go.activeInHierarchy))
+            {
+                if (go.GetComponent<BoxCollider>() is { } box && box.Hit(origin, direction.normalized, maxDistance, out var distance) && distance > 0f)
+                {
+                    nearest = MathF.Min(nearest, distance);
+                }
+            }
+            hitInfo = new RaycastHit { point = origin + direction.normalized * nearest };
+            return nearest <= maxDistance;
         }
     }
 

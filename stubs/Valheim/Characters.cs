@@ -339,6 +339,7 @@ public sealed class Player : Humanoid
         return m_inventory.AddItem(recipe.m_item.gameObject, recipe.m_amount);
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public override bool ConsumeItem(Inventory inventory, ItemDrop.ItemData item, bool checkWorldLevel = false) =>
         base.ConsumeItem(inventory, item, checkWorldLevel);
 

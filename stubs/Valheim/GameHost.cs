@@ -201,13 +201,19 @@ public static class GameHost
             entrance.GetComponent<Room>().m_entrance = true;
             var door = Child(entrance, "door", new Transform(), typeof(RoomConnection));
             door.GetComponent<RoomConnection>().m_entrance = true;
-            door.transform.localPosition = new Vector3(0f, 0f, -6f);
+            door.transform.localPosition = new Vector3(0f, 0f, -4f);
             var room = Engine.Asset(theme + "_room", typeof(Room));
             var spawner = Child(room, "spawner", new Transform(), typeof(CreatureSpawner)).GetComponent<CreatureSpawner>();
             spawner.m_creaturePrefab = Prefabs.First(p => p.name == creature);
             spawner.transform.localPosition = new Vector3(0f, 0.5f, 0f);
             var endCap = Engine.Asset(theme + "_endcap", typeof(Room));
             endCap.GetComponent<Room>().m_endCap = true;
+            foreach (var part in new[] { entrance, room, endCap })
+            {
+                // Each room's floor lies 1 m below its origin, as wide as the rooms are spaced.
+                var floor = Child(part, "floor", new Transform(), typeof(BoxCollider));
+                (floor.transform.localPosition, floor.GetComponent<BoxCollider>().size) = (new Vector3(0f, -1.25f, 0f), new Vector3(8f, 0.5f, 8f));
+            }
             var generator = Net("DG_" + theme, typeof(DungeonGenerator));
             generator.GetComponent<DungeonGenerator>().m_rooms = [entrance, room, endCap];
 

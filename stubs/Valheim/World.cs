@@ -310,7 +310,7 @@ public static class Cover
         var origin = startPos + Vector3.up * startOffset;
         var boxes = Engine.liveObjects.Where(go => go.GetComponent<Piece>() != null)
             .Select(go => go.GetComponent<BoxCollider>()).Where(box => box != null && !box.isTrigger).ToArray();
-        bool Blocked(Vector3 direction) => boxes.Any(box => Hits(box, origin, direction));
+        bool Blocked(Vector3 direction) => boxes.Any(box => box.Hit(origin, direction, 30f, out _));
         underRoof = Blocked(Vector3.up);
         var blocked = underRoof ? 1 : 0;
         var rays = 1;
@@ -322,29 +322,6 @@ public static class Cover
             }
         }
         coverPercentage = (float)blocked / rays;
-    }
-
-    private static bool Hits(BoxCollider box, Vector3 origin, Vector3 direction)
-    {
-        var inverse = Quaternion.Inverse(box.transform.rotation);
-        var from = inverse * (origin - box.transform.position);
-        var along = inverse * direction;
-        var half = Vector3.Scale(box.size, box.transform.lossyScale) / 2f;
-        float near = 0f, far = 30f;
-        foreach (var (o, d, h) in new[] { (from.x, along.x, half.x), (from.y, along.y, half.y), (from.z, along.z, half.z) })
-        {
-            if (MathF.Abs(d) < 1e-6f)
-            {
-                if (MathF.Abs(o) > h)
-                {
-                    return false;
-                }
-                continue;
-            }
-            var (t1, t2) = ((-h - o) / d, (h - o) / d);
-            (near, far) = (MathF.Max(near, MathF.Min(t1, t2)), MathF.Min(far, MathF.Max(t1, t2)));
-        }
-        return near <= far;
     }
 }
 
