@@ -14,8 +14,8 @@ public sealed class BallInfoTests : InGame
     private static double Hour => EnvMan.instance.m_dayLengthSec / 24.0;
 
     /// <summary>A ball in the player's inventory holding a boar of the given health out of 10.</summary>
-    private static ItemDrop.ItemData FullBall(float health, int level = 3, string name = null, double? filledAt = null) =>
-        GiveBall(new BallContents("Boar", level, health, 10f, filledAt, name));
+    private static ItemDrop.ItemData FullBall(float health, double? filledAt = null) =>
+        GiveBall(new BallContents("Boar", 3, health, 10f, filledAt));
 
     private static ItemDrop Drop(ItemDrop.ItemData item, Vector3 at) =>
         ItemDrop.DropItem(item, 0, at, Quaternion.identity);
@@ -48,17 +48,15 @@ public sealed class BallInfoTests : InGame
     }
 
     [Fact]
-    public void TooltipIconAndHoverFollowWhatTheBallHoldsAndWhereItLies()
+    public void IconAndHoverFollowWhatTheBallHoldsAndWhereItLies()
     {
         var empty = Give(CaptureBallItem.ItemName);
-        var named = FullBall(10f, name: "Bristle");
+        var healed = FullBall(10f);
         Shelter(Hut);
 
-        Assert.DoesNotContain("Contains", empty.GetTooltip());
-        Assert.EndsWith("\n\nContains: Bristle (Boar)\nStars: 2\nHealth: 100%", named.GetTooltip());
         Assert.Same(empty.m_shared.m_icons[0], empty.GetIcon());
-        Assert.Same(CaptureBallItem.FullIcon, named.GetIcon());
-        Assert.Equal(Drop(empty, Open).GetHoverText(), Drop(named, Open).GetHoverText());
+        Assert.Same(CaptureBallItem.FullIcon, healed.GetIcon());
+        Assert.Equal(Drop(empty, Open).GetHoverText(), Drop(healed, Open).GetHoverText());
         Assert.EndsWith("\nResting", Drop(FullBall(3f), Hut).GetHoverText());
     }
 

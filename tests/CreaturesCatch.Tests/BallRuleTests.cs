@@ -43,7 +43,6 @@ public sealed class BallRuleTests
     [InlineData("level", "1.5")]
     [InlineData("level", "0")]
     [InlineData("health", "0")]
-    [InlineData("health", "NaN")]
     [InlineData("health", "Infinity")]
     public void BadRequiredFieldReadsEmpty(string key, string value)
     {

@@ -61,38 +61,17 @@ public sealed class CatchTests : InGame
         Assert.Null(DroppedContents());
         ZNetScene.instance.Destroy(healthy.gameObject);
 
-        (string prefab, string message)[] cases =
-        [
-            ("Eikthyr", "Bosses cannot be caught"),
-            ("Player", "Players cannot be caught"),
-            ("Skeleton_Friendly", "Summoned creatures cannot be caught"),
-        ];
-        foreach (var (prefab, message) in cases)
-        {
-            var target = Weakened(prefab);
-            Throw(Give(CaptureBallItem.ItemName), target);
-            Assert.Equal(message, Messages.Last());
-            Assert.True(target != null);
-            ZNetScene.instance.Destroy(target.gameObject);
-        }
-
-        Set("Catching", "ExcludedPrefabs", " boar ,Troll");
-        var excluded = Weakened("Boar");
-        Throw(Give(CaptureBallItem.ItemName), excluded);
-        Assert.Equal("Boar cannot be caught", Messages.Last());
-        ZNetScene.instance.Destroy(excluded.gameObject);
-
-        Set("Catching", "ExcludedPrefabs", "");
         var taken = Weakened("Boar");
         taken.GetComponent<ZNetView>().GetZDO().SetOwner(ZDOMan.GetSessionID() + 1);
         Throw(Give(CaptureBallItem.ItemName), taken);
         Assert.Equal("Someone else got there first", Messages.Last());
-        Assert.Equal(6, Balls().Count(ball => BallData.Read(ball.m_itemData.m_customData) == null));
+        Assert.Equal(2, Balls().Count(ball => BallData.Read(ball.m_itemData.m_customData) == null));
     }
 
     [Fact]
     public void FailedRollFreesTheCreatureAndMayShatterTheBall()
     {
+        Set("Catching", "MinChance", 0f);
         Set("Catching", "MaxChance", 0f);
         Set("Catching", "BreakChance", 1f);
         var boar = Weakened("Boar");

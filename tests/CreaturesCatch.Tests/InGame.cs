@@ -23,8 +23,14 @@ public abstract class InGame
         GameHost.Boot();
         Chainloader.Initialize(Path.Combine(Path.GetTempPath(), "CreaturesCatch.Tests", Guid.NewGuid().ToString("N")));
         Chainloader.Start(typeof(Jotunn.Main).Assembly, typeof(Plugin).Assembly);
+        // The first world's start makes the mod's prefabs.
+        GameHost.StartWorld();
+        LoadLog = File.ReadAllText(Path.Combine(BepInEx.Paths.BepInExRootPath, "LogOutput.log"));
         BepInEx.Logging.Logger.Listeners.Add(new Recorder());
     }
+
+    /// <summary>What the plugin's load and the first world's start wrote to the log file.</summary>
+    protected static string LoadLog { get; }
 
     /// <summary>Every log line of the current test.</summary>
     protected static List<string> Logs { get; } = new();

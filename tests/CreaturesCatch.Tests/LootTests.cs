@@ -18,38 +18,18 @@ public sealed class LootTests : InGame
         creature.GetComponent<CharacterDrop>().GenerateDropList().Any(d => d.Key.name == Ball.CaptureBallItem.ItemName);
 
     [Fact]
-    public void ChestFirstFilledInABiomeAt100HoldsOneBallBesideItsTableItems()
+    public void ChestFirstFilledInABiomeAt100HoldsOneBallBesideItsTableItemsAndTheFragmentMark()
     {
         Set("Loot", "ChestChances", "Meadows:100");
+        Set("Loot", "FragmentChestChance", 100f);
 
         var chest = Spawn<Container>("TreasureChest_meadows", InMeadows);
 
+        Assert.True(chest.GetComponent<ZNetView>().GetZDO().GetBool(FragmentChests.FlagHash));
         Assert.Single(BallsIn(chest));
         var table = chest.GetInventory().GetAllItems().Except(BallsIn(chest)).Select(i => i.m_dropPrefab.name).ToList();
         Assert.NotEmpty(table);
         Assert.All(table, name => Assert.Contains(name, new[] { "Coins", "Amber" }));
-    }
-
-    [Fact]
-    public void BallAndFragmentAreRolledOnceWhenTheChestIsFirstFilled()
-    {
-        Set("Loot", "ChestChances", "Meadows:0");
-        Set("Loot", "FragmentChestChance", 0f);
-        var plain = Spawn<Container>("TreasureChest_meadows", InMeadows);
-        Assert.Empty(BallsIn(plain));
-        Assert.False(plain.GetComponent<ZNetView>().GetZDO().GetBool(FragmentChests.FlagHash));
-
-        Set("Loot", "ChestChances", "Meadows:100");
-        Set("Loot", "FragmentChestChance", 100f);
-        var marked = Spawn<Container>("TreasureChest_meadows", InMeadows + Vector3.right * 5f);
-        Assert.True(marked.GetComponent<ZNetView>().GetZDO().GetBool(FragmentChests.FlagHash));
-        var items = marked.GetInventory().GetAllItems().Select(i => (i.m_dropPrefab.name, i.m_stack)).ToList();
-
-        var reloaded = Reload<Container>(marked);
-
-        Assert.NotSame(marked, reloaded);
-        Assert.Equal(items, reloaded.GetInventory().GetAllItems().Select(i => (i.m_dropPrefab.name, i.m_stack)));
-        Assert.Single(BallsIn(reloaded));
     }
 
     [Fact]

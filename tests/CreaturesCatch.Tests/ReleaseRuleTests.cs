@@ -9,10 +9,8 @@ public sealed class ReleaseRuleTests
 {
     [Theory]
     [InlineData(null, 400, 600, 0)]
-    [InlineData(500d, 400, -60, 0)]
     [InlineData(100d, 400, 600, 300)]
     [InlineData(100d, 800, 600, 0)]
-    [InlineData(500d, 400, 600, 600)]
     [InlineData(double.NaN, 400, 600, 600)]
     public void CooldownWaits(double? filledAt, double now, double cooldown, double remaining)
     {

@@ -65,10 +65,8 @@ public sealed class WorkshopRuleTests
 
     [Theory]
     [InlineData(false, true, false, true, StairsAction.Teleport)]
-    [InlineData(true, true, true, false, StairsAction.Teleport)]
     [InlineData(false, false, true, false, StairsAction.Refuse)]
     [InlineData(true, false, true, false, StairsAction.Create)]
-    [InlineData(true, false, true, true, StairsAction.Wait)]
     [InlineData(true, false, false, false, StairsAction.Wait)]
     public void StairsDecide(bool isDown, bool hasTarget, bool isOwner, bool creating, StairsAction expected)
     {

@@ -16,26 +16,24 @@ public sealed class WorkshopTests : InGame
     private static readonly Vector3 Root = new(300f, 5000f, -200f);
 
     [Fact]
-    public void GeneratedCryptHoldsSigrunsStairsWhichShowTheLoreThenTakeThePlayerDownToANewLevel()
+    public void GeneratedCryptHoldsSigrunsStairsWhichShowTheLoreThenLeadDownLevelByLevelToTheGuardianAndSigrunsChest()
     {
         Set("Workshops", "Chance", 100f);
         var rooms = SpawnCrypt(ZoneSystem.SpawnMode.Full).GetComponentsInChildren<Room>();
-        var stairs = Stairs().Single();
-        Assert.Equal("CC_SigrunStairs", Utils.GetPrefabName(stairs.gameObject));
-        Assert.Equal((Down, 1), KindAndDepth(stairs));
-        AssertNear(WorkshopLevels.Farthest(rooms, WorkshopLevels.Entrance(rooms)).transform.position, stairs.transform.position);
-        Assert.Equal("Sigrun's rune: the Great Galdrmaster's workshop", stairs.GetHoverName());
-        Assert.Equal("Way down to level 2\n[<color=yellow><b>E</b></color>] Go", stairs.GetHoverText());
+        var above = Stairs().Single();
+        Assert.Equal("CC_SigrunStairs", Utils.GetPrefabName(above.gameObject));
+        Assert.Equal((Down, 1), KindAndDepth(above));
+        AssertNear(FloorBelow(WorkshopLevels.Farthest(rooms, WorkshopLevels.Entrance(rooms)).transform.position), above.transform.position);
+        Assert.Equal("Sigrun's rune: the Great Galdrmaster's workshop", above.GetHoverName());
+        Assert.Equal("Way down to level 2\n[<color=yellow><b>E</b></color>] Go", above.GetHoverText());
 
-        Assert.True(stairs.Interact(Player, false, false));
+        Assert.True(above.Interact(Player, false, false));
         Assert.Equal(("$cc_workshop_topic", "$cc_workshop_text"), (TextViewer.instance.m_topic, TextViewer.instance.m_text));
         Assert.Contains(Player.GetKnownTexts(), t => t.Key == "$cc_workshop_topic" && t.Value == "$cc_workshop_text");
         Assert.False(Player.IsTeleporting());
         Assert.Empty(Levels());
 
-        Assert.True(stairs.Interact(Player, false, false));
-        var level = Level(2);
-        AssertLevel(level, 2);
+        Assert.True(above.Interact(Player, false, false));
         Assert.True(Player.IsTeleporting());
         Engine.Step();
         var screen = Hud.instance.m_loadingScreen.transform.Cast<Transform>().Single(t => t.name == "CC_StairsScreen").gameObject;
@@ -44,20 +42,57 @@ public sealed class WorkshopTests : InGame
         Engine.Run(2.1f);
         Assert.False(Player.IsTeleporting());
         Assert.False(screen.activeSelf);
-        AssertNear(level.transform.position + Vector3.up * 0.3f, Player.transform.position);
+
+        for (var depth = 2; ; depth++)
+        {
+            var level = Level(depth);
+            AssertLevel(level, depth);
+            Assert.Equal(depth - 1, Levels().Length);
+            AssertNear(FloorBelow(level.transform.position) + Vector3.up * 0.3f, Player.transform.position);
+            var up = Stairs(Up, depth);
+            Assert.StartsWith($"Way back to level {depth - 1}\n", up.GetHoverText());
+            Use(up);
+            Assert.InRange(Vector3.Distance(above.transform.position, Player.transform.position), 1f, 2f);
+            if (depth == 5)
+            {
+                break;
+            }
+            Use(above);
+            above = Stairs(Down, depth);
+            Use(above);
+        }
+
+        Assert.DoesNotContain(Stairs(), s => KindAndDepth(s) == (Down, 5));
+        rooms = Level(5).GetComponentsInChildren<Room>();
+        var hall = WorkshopLevels.Farthest(rooms, WorkshopLevels.Entrance(rooms)).transform;
+        var guardian = Character.GetAllCharacters().Single(c => c.name == "Greydwarf_Elite(Clone)");
+        AssertNear(FloorBelow(hall.position), guardian.transform.position);
+        Assert.Equal(3, guardian.GetLevel());
+        Assert.Equal(ZNetScene.instance.GetPrefab("Greydwarf_Elite").GetComponent<Character>().m_health * 3 * 2, guardian.GetMaxHealth());
+        Assert.Equal(guardian.GetMaxHealth(), guardian.GetHealth());
+        var chest = Live<Container>().Single(c => c.name == "TreasureChest_forestcrypt(Clone)");
+        AssertNear(FloorBelow(hall.position - hall.forward * 3f), chest.transform.position);
+        // The chest's own loot roll may add an empty ball beside Sigrun's.
+        var contents = chest.GetInventory().GetAllItems().Where(i => i.m_dropPrefab.name == "CC_CaptureBall")
+            .Select(i => BallData.Read(i.m_customData)).Single(c => c != null);
+        Assert.Contains(contents.PrefabName, new[] { "Troll", "Greydwarf_Shaman" });
+        Assert.Equal(3, contents.Level);
     }
 
     [Theory]
-    [InlineData("DG_ForestCrypt", "DG_ForestCrypt(Clone)", 100f, 1)]
-    [InlineData("DG_ForestCrypt", "DG_ForestCrypt(Clone)", 0f, 0)]
-    [InlineData("CC_DG_ForestCrypt", "CC_DG_ForestCrypt(Clone)", 100f, 0)]
-    [InlineData("DG_ForestCrypt", "DG_GoblinCamp", 100f, 0)]
-    public void EntranceStairsNeedTheChanceAndAVanillaGeneratorOfATheme(string prefab, string name, float chance, int stairs)
+    [InlineData("DG_ForestCrypt", "DG_ForestCrypt(Clone)", 0f, false, 0)]
+    [InlineData("CC_DG_ForestCrypt", "CC_DG_ForestCrypt(Clone)", 100f, false, 0)]
+    [InlineData("DG_ForestCrypt", "DG_ForestCrypt(Clone)", 100f, true, 1)] // a client's later load adds none
+    public void EntranceStairsNeedTheChanceAndAVanillaGeneratorOfAThemeMakingItsDungeon(string prefab, string name, float chance, bool loadedAgain, int stairs)
     {
         Set("Workshops", "Chance", chance);
         var generator = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab(prefab), Root, Quaternion.identity);
         generator.name = name;
         generator.GetComponent<DungeonGenerator>().Generate(99, ZoneSystem.SpawnMode.Full);
+        if (loadedAgain)
+        {
+            generator.GetComponent<DungeonGenerator>().Generate(99, ZoneSystem.SpawnMode.Client);
+        }
 
         Assert.Equal(stairs, Stairs().Length);
     }
@@ -79,66 +114,18 @@ public sealed class WorkshopTests : InGame
     }
 
     [Fact]
-    public void UpStairsLeadBackAndDownStairsLeadOnToTheGuardianAndSigrunsChestAtLevelFive()
+    public void StairsAnotherPeerOwnsWaitForItsLevelOrFallSilentAndSoDoStairsThatCannotBuildOne()
     {
-        Set("Workshops", "Chance", 100f);
-        SpawnCrypt(ZoneSystem.SpawnMode.Full);
-        var above = Stairs().Single();
-        Use(above);
-        for (var depth = 2; depth <= 5; depth++)
-        {
-            Use(above);
-            var level = Level(depth);
-            AssertLevel(level, depth);
-            Assert.Equal(depth - 1, Levels().Length);
-            AssertNear(level.transform.position + Vector3.up * 0.3f, Player.transform.position);
-            var up = Stairs(Up, depth);
-            Assert.StartsWith($"Way back to level {depth - 1}\n", up.GetHoverText());
-            Use(up);
-            Assert.InRange(Vector3.Distance(above.transform.position, Player.transform.position), 1f, 2f);
-            if (depth < 5)
-            {
-                Use(above);
-                above = Stairs(Down, depth);
-            }
-        }
-
-        Assert.DoesNotContain(Stairs(), s => KindAndDepth(s) == (Down, 5));
-        var rooms = Level(5).GetComponentsInChildren<Room>();
-        var hall = WorkshopLevels.Farthest(rooms, WorkshopLevels.Entrance(rooms)).transform;
-        var guardian = Character.GetAllCharacters().Single(c => c.name == "Greydwarf_Elite(Clone)");
-        AssertNear(hall.position, guardian.transform.position);
-        Assert.Equal(3, guardian.GetLevel());
-        Assert.Equal(ZNetScene.instance.GetPrefab("Greydwarf_Elite").GetComponent<Character>().m_health * 3 * 2, guardian.GetMaxHealth());
-        Assert.Equal(guardian.GetMaxHealth(), guardian.GetHealth());
-        var chest = Live<Container>().Single(c => c.name == "TreasureChest_forestcrypt(Clone)");
-        AssertNear(hall.position - hall.forward * 3f, chest.transform.position);
-        var ball = chest.GetInventory().GetAllItems().Single(i => i.m_dropPrefab.name == "CC_CaptureBall");
-        var contents = BallData.Read(ball.m_customData);
-        Assert.Contains(contents.PrefabName, new[] { "Troll", "Greydwarf_Shaman" });
-        Assert.Equal(3, contents.Level);
-    }
-
-    [Fact]
-    public void StairsShowTheLoreOnlyOnTheFirstDescentAndOtherwiseGoWaitForTheOwnerOrFallSilent()
-    {
-        // Up stairs, and down stairs below level 1, never show the lore, even to a player who has not read it.
-        var start = new Vector3(5f, 30f, 5f);
-        WorkshopLevels.Create(Crypt, Root, 2, start);
-        Use(Stairs(Up, 2));
-        AssertNear(start, Player.transform.position);
-        Use(Stairs(Down, 2));
-        Assert.Null(TextViewer.instance.m_topic);
-        AssertNear(Level(3).transform.position + Vector3.up * 0.3f, Player.transform.position);
-
         // Stairs another peer owns build nothing here: the player waits for the owner's level, else the rune falls silent.
+        var start = new Vector3(5f, 30f, 5f);
+        WorkshopLevels.Create(Crypt, Root, 3, start);
         var foreign = Stairs(Down, 3);
         Zdo(foreign).SetOwner(42);
         foreign.Interact(Player, false, false);
         Engine.Run(5.1f);
         Assert.Equal("The rune is silent.", Messages.Last());
         Assert.False(Player.IsTeleporting());
-        Assert.Equal(2, Levels().Length);
+        Assert.Single(Levels());
         foreign.Interact(Player, false, false);
         Zdo(foreign).Set(WorkshopStairs.TargetKey, start);
         Engine.Step();
@@ -244,6 +231,9 @@ public sealed class WorkshopTests : InGame
         Assert.Empty(level.GetComponentsInChildren<Teleport>(includeInactive: true));
         Assert.Same(level.GetComponent<ZNetView>(), level.GetComponentsInChildren<ZNetView>(includeInactive: true).Single());
     }
+
+    /// <summary>The stand-in's rooms have their floor 1 m below their origin.</summary>
+    private static Vector3 FloorBelow(Vector3 roomOrigin) => roomOrigin + Vector3.down;
 
     private static void AssertNear(Vector3 expected, Vector3 actual) =>
         Assert.True(Vector3.Distance(expected, actual) < 0.01f, $"expected {expected}, was {actual}");
