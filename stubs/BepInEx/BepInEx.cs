@@ -34,9 +34,7 @@ namespace BepInEx
 
     public sealed class PluginInfo
     {
-        public BepInPlugin Metadata { get; internal set; }
         public BaseUnityPlugin Instance { get; internal set; }
-        public string Location { get; internal set; }
     }
 
     public abstract class BaseUnityPlugin : UnityEngine.MonoBehaviour
@@ -47,7 +45,7 @@ namespace BepInEx
             // The chainloader registers the plugin before adding it; one made otherwise gets its own info.
             Info = Chainloader.PluginInfos.TryGetValue(metadata.GUID, out var info)
                 ? info
-                : new PluginInfo { Metadata = metadata, Location = GetType().Assembly.Location };
+                : new PluginInfo();
             Info.Instance = this;
             Logger = Logging.Logger.CreateLogSource(metadata.Name);
             Config = new ConfigFile(Path.Combine(Paths.ConfigPath, metadata.GUID + ".cfg"), true);
@@ -122,7 +120,7 @@ namespace BepInEx.Bootstrap
                     log.LogError($"Could not load [{metadata.Name}]: missing dependency {missing.DependencyGUID}");
                     return false;
                 }
-                PluginInfos[guid] = new PluginInfo { Metadata = metadata, Location = type.Assembly.Location };
+                PluginInfos[guid] = new PluginInfo();
                 log.LogInfo($"Loading [{metadata.Name} {metadata.Version}]");
                 try
                 {
@@ -150,14 +148,9 @@ namespace BepInEx.Logging
     [Flags]
     public enum LogLevel
     {
-        None = 0,
-        Fatal = 1,
         Error = 2,
         Warning = 4,
-        Message = 8,
         Info = 16,
-        Debug = 32,
-        All = 63,
     }
 
     public class LogEventArgs(object data, LogLevel level, ILogSource source) : EventArgs
@@ -172,7 +165,6 @@ namespace BepInEx.Logging
     public interface ILogSource
     {
         string SourceName { get; }
-        event EventHandler<LogEventArgs> LogEvent;
     }
 
     public interface ILogListener : IDisposable
@@ -202,24 +194,19 @@ namespace BepInEx.Logging
     public class ManualLogSource(string sourceName) : ILogSource
     {
         public string SourceName { get; } = sourceName;
-        public event EventHandler<LogEventArgs> LogEvent;
 
         public void Log(LogLevel level, object data)
         {
             var args = new LogEventArgs(data, level, this);
-            LogEvent?.Invoke(this, args);
             foreach (var listener in Logger.Listeners.ToArray())
             {
                 listener.LogEvent(this, args);
             }
         }
 
-        public void LogFatal(object data) => Log(LogLevel.Fatal, data);
         public void LogError(object data) => Log(LogLevel.Error, data);
         public void LogWarning(object data) => Log(LogLevel.Warning, data);
-        public void LogMessage(object data) => Log(LogLevel.Message, data);
         public void LogInfo(object data) => Log(LogLevel.Info, data);
-        public void LogDebug(object data) => Log(LogLevel.Debug, data);
     }
 
     public static class Logger
@@ -234,16 +221,13 @@ namespace BepInEx.Configuration
 {
     public sealed record ConfigDefinition(string Section, string Key);
 
-    public abstract class AcceptableValueBase(Type valueType)
+    public abstract class AcceptableValueBase
     {
-        public Type ValueType { get; } = valueType;
-
         public abstract object Clamp(object value);
-        public abstract bool IsValid(object value);
         public abstract string ToDescriptionString();
     }
 
-    public sealed class AcceptableValueRange<T>(T minValue, T maxValue) : AcceptableValueBase(typeof(T)) where T : IComparable
+    public sealed class AcceptableValueRange<T>(T minValue, T maxValue) : AcceptableValueBase where T : IComparable
     {
         public T MinValue { get; } = minValue;
         public T MaxValue { get; } = maxValue;
@@ -251,17 +235,20 @@ namespace BepInEx.Configuration
         public override object Clamp(object value) =>
             MinValue.CompareTo(value) > 0 ? MinValue : MaxValue.CompareTo(value) < 0 ? MaxValue : value;
 
-        public override bool IsValid(object value) => MinValue.CompareTo(value) <= 0 && MaxValue.CompareTo(value) >= 0;
-
         public override string ToDescriptionString() =>
             string.Format(CultureInfo.InvariantCulture, "# Acceptable value range: From {0} to {1}", MinValue, MaxValue);
     }
 
-    public sealed class ConfigDescription(string description, AcceptableValueBase acceptableValues = null, params object[] tags)
+    public sealed class ConfigDescription
     {
-        public string Description { get; } = description ?? throw new ArgumentNullException(nameof(description));
-        public AcceptableValueBase AcceptableValues { get; } = acceptableValues;
-        public object[] Tags { get; } = tags ?? [];
+        public ConfigDescription(string description, AcceptableValueBase acceptableValues = null, params object[] tags)
+        {
+            Description = description ?? throw new ArgumentNullException(nameof(description));
+            AcceptableValues = acceptableValues;
+        }
+
+        public string Description { get; }
+        public AcceptableValueBase AcceptableValues { get; }
     }
 
     internal static class ValueConverter
@@ -335,7 +322,7 @@ namespace BepInEx.Configuration
                 {
                     this.value = clamped;
                     SettingChanged?.Invoke(this, EventArgs.Empty);
-                    ConfigFile.OnSettingChanged(this);
+                    ConfigFile.Save();
                 }
             }
         }
@@ -344,11 +331,6 @@ namespace BepInEx.Configuration
 
         private T Clamp(T raw) =>
             Description.AcceptableValues is { } acceptable && raw != null ? (T)acceptable.Clamp(raw) : raw;
-    }
-
-    public sealed class SettingChangedEventArgs(ConfigEntryBase changedSetting) : EventArgs
-    {
-        public ConfigEntryBase ChangedSetting { get; } = changedSetting;
     }
 
     public sealed class ConfigFile
@@ -370,11 +352,8 @@ namespace BepInEx.Configuration
         }
 
         public string ConfigFilePath { get; }
-        public bool SaveOnConfigSet { get; set; } = true;
         public IEnumerable<ConfigDefinition> Keys => entries.Keys.ToArray();
         public ConfigEntryBase this[ConfigDefinition key] => entries[key];
-
-        public event EventHandler<SettingChangedEventArgs> SettingChanged;
 
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, ConfigDescription configDescription = null)
         {
@@ -389,10 +368,7 @@ namespace BepInEx.Configuration
                 : defaultValue;
             var entry = new ConfigEntry<T>(this, definition, defaultValue, value, configDescription);
             entries.Add(definition, entry);
-            if (SaveOnConfigSet)
-            {
-                Save();
-            }
+            Save();
             return entry;
         }
 
@@ -457,15 +433,6 @@ namespace BepInEx.Configuration
                     writer.WriteLine($"{definition.Key} = {value}");
                     writer.WriteLine();
                 }
-            }
-        }
-
-        internal void OnSettingChanged(ConfigEntryBase entry)
-        {
-            SettingChanged?.Invoke(this, new SettingChangedEventArgs(entry));
-            if (SaveOnConfigSet)
-            {
-                Save();
             }
         }
     }

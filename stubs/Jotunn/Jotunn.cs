@@ -42,36 +42,33 @@ namespace Jotunn.Utils
 {
     public enum CompatibilityLevel
     {
-        NotEnforced,
-        VersionCheckOnly,
         EveryoneMustHaveMod,
     }
 
     public enum VersionStrictness
     {
-        None,
-        Major,
         Minor,
-        Patch,
     }
 
     public enum AdminOnlyStrictness
     {
-        IfOnServer,
         Always,
     }
 
     [AttributeUsage(AttributeTargets.Class)]
-    public sealed class NetworkCompatibilityAttribute(CompatibilityLevel enforceModOnClients, VersionStrictness enforceSameVersion) : Attribute
+    public sealed class NetworkCompatibilityAttribute : Attribute
     {
-        public CompatibilityLevel EnforceModOnClients { get; } = enforceModOnClients;
-        public VersionStrictness EnforceSameVersion { get; } = enforceSameVersion;
+        public NetworkCompatibilityAttribute(CompatibilityLevel enforceModOnClients, VersionStrictness enforceSameVersion)
+        {
+        }
     }
 
     [AttributeUsage(AttributeTargets.Class)]
-    public sealed class SynchronizationModeAttribute(AdminOnlyStrictness strictness) : Attribute
+    public sealed class SynchronizationModeAttribute : Attribute
     {
-        public AdminOnlyStrictness Strictness { get; } = strictness;
+        public SynchronizationModeAttribute(AdminOnlyStrictness strictness)
+        {
+        }
     }
 }
 
@@ -108,10 +105,11 @@ namespace Jotunn.Configs
 
 namespace Jotunn.Entities
 {
-    public sealed class CustomPrefab(GameObject prefab, bool fixReference)
+    public sealed class CustomPrefab
     {
-        public GameObject Prefab { get; } = prefab;
-        public bool FixReference { get; } = fixReference;
+        public CustomPrefab(GameObject prefab, bool fixReference) => Prefab = prefab;
+
+        public GameObject Prefab { get; }
     }
 
     /// <summary>A recipe whose station and requirements are named, and resolved when the items load.</summary>

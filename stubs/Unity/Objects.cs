@@ -31,7 +31,6 @@ namespace UnityEngine
         // A destroyed object compares equal to null, as in Unity.
         public static bool operator ==(Object a, Object b) => IsNull(a) || IsNull(b) ? IsNull(a) && IsNull(b) : ReferenceEquals(a, b);
         public static bool operator !=(Object a, Object b) => !(a == b);
-        public static implicit operator bool(Object o) => !IsNull(o);
         public override bool Equals(object other) => other is Object o ? this == o : other is null && IsNull(this);
         public override int GetHashCode() => System.Runtime.CompilerServices.RuntimeHelpers.GetHashCode(this);
         public override string ToString() => name;
@@ -65,10 +64,6 @@ namespace UnityEngine
         public int layer;
 
         public Transform transform { get; }
-
-        public GameObject() : this("New Game Object")
-        {
-        }
 
         public GameObject(string name, params Type[] components)
             : this(name, components.Contains(typeof(RectTransform)) ? new RectTransform() : new Transform(), false)
@@ -148,18 +143,6 @@ namespace UnityEngine
         }
 
         public T GetComponentInChildren<T>(bool includeInactive = false) => GetComponentsInChildren<T>(includeInactive).FirstOrDefault();
-
-        public T GetComponentInParent<T>()
-        {
-            for (var t = transform; t != null; t = t.parent)
-            {
-                if (t.gameObject.TryGetComponent(out T found))
-                {
-                    return found;
-                }
-            }
-            return default;
-        }
     }
 
     public class Component : Object
@@ -174,7 +157,6 @@ namespace UnityEngine
         public bool TryGetComponent<T>(out T component) => owner.TryGetComponent(out component);
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) => owner.GetComponentsInChildren<T>(includeInactive);
         public T GetComponentInChildren<T>(bool includeInactive = false) => owner.GetComponentInChildren<T>(includeInactive);
-        public T GetComponentInParent<T>() => owner.GetComponentInParent<T>();
     }
 
     public class Behaviour : Component
@@ -242,10 +224,6 @@ namespace UnityEngine
 
         public Vector3 forward => rotation * Vector3.forward;
 
-        public int childCount => children.Count;
-
-        public Transform GetChild(int index) => children[index];
-
         public void SetParent(Transform newParent, bool worldPositionStays = true)
         {
             var (worldPosition, worldRotation) = (position, rotation);
@@ -276,8 +254,6 @@ namespace UnityEngine
 
     public enum LogType
     {
-        Error,
-        Assert,
         Warning,
         Log,
         Exception,
@@ -305,8 +281,6 @@ namespace UnityEngine
     public static class Debug
     {
         public static void Log(object message) => Application.Log(message?.ToString(), "", LogType.Log);
-        public static void LogWarning(object message) => Application.Log(message?.ToString(), "", LogType.Warning);
-        public static void LogError(object message) => Application.Log(message?.ToString(), "", LogType.Error);
         public static void LogException(Exception exception) => Application.Log(exception.ToString(), exception.StackTrace, LogType.Exception);
     }
 }

@@ -95,7 +95,6 @@ namespace UnityEngine
 
         public bool HasProperty(int nameID) => properties.Contains(nameID);
         public void EnableKeyword(string keyword) => keywords.Add(keyword);
-        public bool IsKeywordEnabled(string keyword) => keywords.Contains(keyword);
     }
 
     public sealed class MaterialPropertyBlock
@@ -103,7 +102,6 @@ namespace UnityEngine
         internal readonly Dictionary<int, Color> colors = new();
 
         public void SetColor(int nameID, Color value) => colors[nameID] = value;
-        public Color GetColor(int nameID) => colors.TryGetValue(nameID, out var value) ? value : default;
     }
 
     public class Renderer : Component
@@ -141,16 +139,12 @@ namespace UnityEngine
 
     public enum LightType
     {
-        Spot,
-        Directional,
         Point,
     }
 
     public enum LightShadows
     {
         None,
-        Hard,
-        Soft,
     }
 
     public sealed class Light : Behaviour
@@ -272,9 +266,7 @@ namespace TMPro
 {
     public enum TextAlignmentOptions
     {
-        Left,
         Center,
-        Right,
     }
 
     public class TMP_Text : UnityEngine.Behaviour

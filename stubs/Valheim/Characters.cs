@@ -15,9 +15,7 @@ public class Character : MonoBehaviour
         AnimalsVeg,
         ForestMonsters,
         Undead,
-        Demon,
         MountainMonsters,
-        SeaMonsters,
         PlainsMonsters,
         Boss,
     }
@@ -155,12 +153,7 @@ public class Humanoid : Character
 
     public bool EquipItem(ItemDrop.ItemData item)
     {
-        if (m_rightItem != null)
-        {
-            m_rightItem.m_equipped = false;
-        }
         m_rightItem = item;
-        item.m_equipped = true;
         return true;
     }
 
@@ -200,7 +193,6 @@ public class Humanoid : Character
         }
         var thrown = weapon.Clone();
         thrown.m_stack = 1;
-        thrown.m_equipped = false;
         if (attack.m_consumeItem)
         {
             m_inventory.RemoveOneItem(weapon);
@@ -477,19 +469,9 @@ public sealed class MonsterAI : BaseAI
 public sealed class Tameable : MonoBehaviour
 {
     public float m_unsummonDistance;
-    public ItemDrop m_saddleItem;
 
-    public bool DropSaddle(Vector3 userPoint)
-    {
-        var zdo = GetComponent<ZNetView>().GetZDO();
-        if (m_saddleItem == null || !zdo.GetBool(ZDOVars.s_haveSaddle))
-        {
-            return false;
-        }
-        zdo.Set(ZDOVars.s_haveSaddle, false);
-        Instantiate(m_saddleItem.gameObject, transform.position + Vector3.up, Quaternion.identity);
-        return true;
-    }
+    /// <summary>No creature here wears a saddle, so none drops.</summary>
+    public bool DropSaddle(Vector3 userPoint) => false;
 }
 
 public sealed class HitData
@@ -497,26 +479,18 @@ public sealed class HitData
     public enum DamageModifier
     {
         Normal,
-        Resistant,
-        Weak,
-        Immune,
-        Ignore,
-        VeryResistant,
-        VeryWeak,
     }
 
     [Serializable]
     public struct DamageTypes
     {
-        public float m_damage, m_blunt, m_slash, m_pierce, m_chop, m_pickaxe, m_fire, m_frost, m_lightning, m_poison, m_spirit;
+        public float m_blunt, m_slash, m_fire, m_poison;
 
-        public float GetTotalDamage() => m_damage + m_blunt + m_slash + m_pierce + m_chop + m_pickaxe + m_fire + m_frost + m_lightning + m_poison + m_spirit;
+        public float GetTotalDamage() => m_blunt + m_slash + m_fire + m_poison;
 
         public void Modify(float multiplier)
         {
-            m_damage *= multiplier; m_blunt *= multiplier; m_slash *= multiplier; m_pierce *= multiplier;
-            m_chop *= multiplier; m_pickaxe *= multiplier; m_fire *= multiplier; m_frost *= multiplier;
-            m_lightning *= multiplier; m_poison *= multiplier; m_spirit *= multiplier;
+            m_blunt *= multiplier; m_slash *= multiplier; m_fire *= multiplier; m_poison *= multiplier;
         }
     }
 

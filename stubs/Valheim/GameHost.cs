@@ -184,7 +184,6 @@ public static class GameHost
         Net("wood_roof", typeof(Piece), typeof(BoxCollider)).GetComponent<BoxCollider>().size = new Vector3(12f, 0.2f, 12f);
         var runestone = Engine.Asset("Runestone_BlackForest", typeof(RuneStone), typeof(StaticPhysics), typeof(Rigidbody), typeof(MeshRenderer));
         runestone.GetComponent<MeshRenderer>().sharedMaterials = Look("runestone");
-        (runestone.GetComponent<RuneStone>().m_topic, runestone.GetComponent<RuneStone>().m_text) = ("$runestone_topic", "$runestone_text");
     }
 
     /// <summary>Each theme's dungeon generator, its rooms, and the location holding it high above, with an exit door.</summary>

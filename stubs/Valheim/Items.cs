@@ -7,19 +7,17 @@ using System.Linq;
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
-public sealed class ItemDrop : MonoBehaviour, Hoverable, Interactable
+public sealed class ItemDrop : MonoBehaviour
 {
     [Serializable]
     public sealed class ItemData
     {
         public enum ItemType
         {
-            None,
             Material,
             Consumable,
             OneHandedWeapon,
             TwoHandedWeapon,
-            Misc,
         }
 
         [Serializable]
@@ -48,7 +46,6 @@ public sealed class ItemDrop : MonoBehaviour, Hoverable, Interactable
         public int m_stack = 1;
         public int m_quality = 1;
         public int m_variant;
-        public bool m_equipped;
         public bool m_cheated;
         public SharedData m_shared = new();
         public Dictionary<string, string> m_customData = new();
@@ -156,12 +153,6 @@ public sealed class ItemDrop : MonoBehaviour, Hoverable, Interactable
         Localization.instance.Localize(m_itemData.m_shared.m_name + (m_itemData.m_stack > 1 ? " x" + m_itemData.m_stack : "")
             + "\n[<color=yellow><b>$KEY_Use</b></color>] $inventory_pickup");
 
-    public string GetHoverName() => m_itemData.m_shared.m_name;
-
-    public bool Interact(Humanoid user, bool hold, bool alt) => !hold && user.Pickup(gameObject);
-
-    public bool UseItem(Humanoid user, ItemData item) => false;
-
     /// <summary>Drops an item into the world as its own prefab; amount 0 keeps its stack.</summary>
     public static ItemDrop DropItem(ItemData item, int amount, Vector3 position, Quaternion rotation)
     {
@@ -226,7 +217,6 @@ public sealed class Projectile : MonoBehaviour
     private Character m_owner;
     private bool m_didHit;
     private Vector3 m_vel;
-    private HitData m_originalHitData;
     private ZNetView m_nview;
 
     private void Awake() => m_nview = GetComponent<ZNetView>();
@@ -236,7 +226,6 @@ public sealed class Projectile : MonoBehaviour
     {
         m_owner = owner;
         m_vel = velocity;
-        m_originalHitData = hitData;
         if (m_respawnItemOnHit)
         {
             m_spawnItem = item;
@@ -485,7 +474,7 @@ public sealed class DropTable
 }
 
 /// <summary>A chest: filled once from its drop table by its owner, saved to the ZDO, opened by RPC.</summary>
-public sealed class Container : MonoBehaviour, Hoverable, Interactable
+public sealed class Container : MonoBehaviour
 {
     public string m_name = "$piece_chest";
     public int m_width = 4;
@@ -514,7 +503,7 @@ public sealed class Container : MonoBehaviour, Hoverable, Interactable
             m_nview.GetZDO().Set(ZDOVars.s_addedDefaultItems, true);
         }
         m_nview.Register<long>("RequestOpen", RPC_RequestOpen);
-        m_nview.Register<bool>("OpenRespons", RPC_OpenResponse);
+        m_nview.Register<bool>("OpenResponse", RPC_OpenResponse);
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -538,10 +527,6 @@ public sealed class Container : MonoBehaviour, Hoverable, Interactable
 
     public Inventory GetInventory() => m_inventory;
 
-    public string GetHoverText() => Localization.instance.Localize(m_name + "\n[<color=yellow><b>$KEY_Use</b></color>] $piece_container_open");
-
-    public string GetHoverName() => m_name;
-
     public bool Interact(Humanoid character, bool hold, bool alt)
     {
         if (hold)
@@ -552,13 +537,11 @@ public sealed class Container : MonoBehaviour, Hoverable, Interactable
         return true;
     }
 
-    public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
-
     /// <summary>On the owner: hands the chest to the asking peer and answers it.</summary>
     private void RPC_RequestOpen(long uid, long playerID)
     {
         m_nview.GetZDO().SetOwner(uid);
-        m_nview.InvokeRPC(uid, "OpenRespons", true);
+        m_nview.InvokeRPC(uid, "OpenResponse", true);
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -589,8 +572,6 @@ public sealed class Piece : MonoBehaviour
         public ItemDrop m_resItem;
         public int m_amount = 1;
     }
-
-    public string m_name = "";
 }
 
 public sealed class CraftingStation : MonoBehaviour

@@ -58,7 +58,6 @@ public static class ZDOVars
     public static readonly int s_emote = "emote".GetStableHashCode();
     public static readonly int s_despawnInDay = "DespawnInDay".GetStableHashCode();
     public static readonly int s_eventCreature = "EventCreature".GetStableHashCode();
-    public static readonly int s_haveSaddle = "HaveSaddle".GetStableHashCode();
     public static readonly int s_stack = "stack".GetStableHashCode();
     public static readonly int s_quality = "quality".GetStableHashCode();
     public static readonly int s_variant = "variant".GetStableHashCode();
@@ -90,8 +89,6 @@ public sealed class ZPackage
     public void Write(int value) => writer.Write(value);
     public void Write(long value) => writer.Write(value);
     public void Write(bool value) => writer.Write(value);
-    public void Write(float value) => writer.Write(value);
-    public void Write(double value) => writer.Write(value);
     public void Write(string value) => writer.Write(value);
     public void Write(byte[] value)
     {
@@ -99,18 +96,10 @@ public sealed class ZPackage
         writer.Write(value);
     }
     public void Write(ZPackage package) => Write(package.GetArray());
-    public void Write(Vector3 value)
-    {
-        writer.Write(value.x);
-        writer.Write(value.y);
-        writer.Write(value.z);
-    }
 
     public int ReadInt() => reader.ReadInt32();
     public long ReadLong() => reader.ReadInt64();
     public bool ReadBool() => reader.ReadBoolean();
-    public float ReadSingle() => reader.ReadSingle();
-    public double ReadDouble() => reader.ReadDouble();
     public string ReadString() => reader.ReadString();
     public byte[] ReadByteArray()
     {
@@ -119,7 +108,6 @@ public sealed class ZPackage
         return bytes.Length == length ? bytes : throw new EndOfStreamException();
     }
     public ZPackage ReadPackage() => new(ReadByteArray());
-    public Vector3 ReadVector3() => new(reader.ReadSingle(), reader.ReadSingle(), reader.ReadSingle());
 
     public byte[] GetArray() => stream.ToArray();
 
@@ -132,15 +120,10 @@ public sealed class ZPackage
         {
             switch (value)
             {
-                case int v: Write(v); break;
                 case long v: Write(v); break;
                 case bool v: Write(v); break;
-                case float v: Write(v); break;
-                case double v: Write(v); break;
                 case string v: Write(v); break;
-                case byte[] v: Write(v); break;
                 case ZPackage v: Write(v); break;
-                case Vector3 v: Write(v); break;
                 default: throw new ArgumentException($"Cannot send {value?.GetType().Name ?? "null"}");
             }
         }
@@ -148,15 +131,10 @@ public sealed class ZPackage
 
     /// <summary>Reads RPC arguments back by the handler's parameter types.</summary>
     internal object ReadObject(Type type) =>
-        type == typeof(int) ? ReadInt()
-        : type == typeof(long) ? ReadLong()
+        type == typeof(long) ? ReadLong()
         : type == typeof(bool) ? ReadBool()
-        : type == typeof(float) ? ReadSingle()
-        : type == typeof(double) ? ReadDouble()
         : type == typeof(string) ? ReadString()
-        : type == typeof(byte[]) ? ReadByteArray()
         : type == typeof(ZPackage) ? ReadPackage()
-        : type == typeof(Vector3) ? ReadVector3()
         : throw new ArgumentException($"Cannot receive {type.Name}");
 }
 
@@ -188,8 +166,6 @@ public sealed class ZDO
     {
         Default,
         Prioritized,
-        Solid,
-        Terrain,
     }
 
     private readonly Dictionary<int, object> values = new();
@@ -204,10 +180,8 @@ public sealed class ZDO
     public void SetOwner(long uid) => owner = uid;
     public bool IsOwner() => owner == ZDOMan.GetSessionID();
     public Vector3 GetPosition() => position;
-    public int GetPrefab() => prefab;
 
     public void Set(int hash, int value) => values[hash] = value;
-    public void Set(int hash, long value) => values[hash] = value;
     public void Set(int hash, float value) => values[hash] = value;
     public void Set(int hash, bool value) => values[hash] = value ? 1 : 0;
     public void Set(int hash, string value) => values[hash] = value;

@@ -53,9 +53,6 @@ public sealed class ZoneSystem : MonoBehaviour
 
     public struct LocationInstance
     {
-        public ZoneLocation m_location;
-        public Vector3 m_position;
-        public bool m_placed;
     }
 
     public const float ZoneSize = 64f;
@@ -86,7 +83,7 @@ public sealed class ZoneSystem : MonoBehaviour
         {
             generator.Generate(seed, mode);
         }
-        m_locationInstances[GetZone(pos)] = new LocationInstance { m_location = location, m_position = pos, m_placed = true };
+        m_locationInstances[GetZone(pos)] = new LocationInstance();
         return go;
     }
 }
@@ -155,8 +152,6 @@ public sealed class DungeonGenerator : MonoBehaviour
     {
     }
 
-    public void Generate(ZoneSystem.SpawnMode mode) => Generate((int)transform.position.x * 7919 ^ (int)transform.position.z, mode);
-
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Generate(int seed, ZoneSystem.SpawnMode mode)
     {
@@ -217,7 +212,7 @@ public sealed class CreatureSpawner : MonoBehaviour
     public int m_minLevel = 1;
     public int m_maxLevel = 1;
     public float m_levelupChance = 10f;
-    public float m_respawnTimeMinuts = 20f;
+    public float m_respawnTimeMinutes = 20f;
 
     private ZNetView m_spawned;
     private float m_nextSpawn;
@@ -227,7 +222,7 @@ public sealed class CreatureSpawner : MonoBehaviour
         if (m_spawned == null && Time.time >= m_nextSpawn && m_creaturePrefab != null)
         {
             m_spawned = Spawn();
-            m_nextSpawn = Time.time + m_respawnTimeMinuts * 60f;
+            m_nextSpawn = Time.time + m_respawnTimeMinutes * 60f;
         }
     }
 
@@ -280,13 +275,9 @@ public sealed class EffectArea : MonoBehaviour
     [Flags]
     public enum Type
     {
-        None = 0,
         Heat = 1,
         Fire = 2,
-        PlayerBase = 4,
         Burning = 8,
-        Teleport = 16,
-        NoMonsters = 32,
     }
 
     private static readonly List<EffectArea> s_allAreas = new();
@@ -336,8 +327,6 @@ public sealed class Teleport : MonoBehaviour
 
 public sealed class RuneStone : MonoBehaviour
 {
-    public string m_topic = "";
-    public string m_text = "";
 }
 
 public sealed class StaticPhysics : MonoBehaviour
@@ -356,7 +345,6 @@ public sealed class Localization
     {
         ["KEY_Use"] = "E",
         ["inventory_pickup"] = "Pick up",
-        ["piece_container_open"] = "Open",
         ["piece_chest"] = "Chest",
         ["piece_magetable"] = "Galdr table",
         ["item_weight"] = "Weight",
@@ -442,8 +430,6 @@ public sealed class TextViewer : MonoBehaviour
 {
     public enum Style
     {
-        Normal,
-        Intro,
         Rune,
     }
 
@@ -521,10 +507,6 @@ public sealed class Game : MonoBehaviour
     public static float m_localDamgeTakenRate = 1f;
 
     public Vector3 m_spawnPoint = Vector3.zero;
-
-    public static Game instance { get; private set; }
-
-    private void Awake() => instance = this;
 
     /// <summary>Spawns the local player.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
