@@ -221,15 +221,16 @@ namespace UnityEngine
         /// </summary>
         public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance, int layerMask)
         {
+            var along = direction.normalized;
             var nearest = float.PositiveInfinity;
             foreach (var go in Engine.liveObjects.Where(go => (layerMask & 1 << go.layer) != 0 && go.activeInHierarchy))
             {
-                if (go.GetComponent<BoxCollider>() is { } box && box.Hit(origin, direction.normalized, maxDistance, out var distance) && distance > 0f)
+                if (go.GetComponent<BoxCollider>() is { } box && box.Hit(origin, along, maxDistance, out var distance) && distance > 0f)
                 {
                     nearest = MathF.Min(nearest, distance);
                 }
             }
-            hitInfo = new RaycastHit { point = origin + direction.normalized * nearest };
+            hitInfo = new RaycastHit { point = origin + along * nearest };
             return nearest <= maxDistance;
         }
     }
