@@ -38,7 +38,7 @@ public sealed class BallRest : MonoBehaviour
         Vector3 position = transform.position;
         // The effect bit alone is not "indoors": the area may be taller than the hut,
         // so the game's roof check decides as well.
-        if (EffectArea.IsPointInsideArea(position, EffectArea.Type.Burning, 0.5f) == null)
+        if (EffectArea.IsPointInsideArea(position, EffectArea.Type.Heat, 0.5f) == null)
         {
             return false;
         }

@@ -64,13 +64,14 @@ internal static class SummonAttacks
         }
         foreach (var projectile in prefab.GetComponentsInChildren<Projectile>(true))
         {
-            if (Spawns(projectile.m_spawnOnHit, depth + 1))
+            if (projectile.m_spawnOnHit != null && projectile.m_spawnOnHit.GetComponent<Character>() != null
+                || Spawns(projectile.m_spawnOnHit, depth + 1))
             {
                 return true;
             }
             foreach (GameObject nested in projectile.m_randomSpawnOnHit)
             {
-                if (Spawns(nested, depth + 1))
+                if (nested != null && nested.GetComponent<Character>() != null || Spawns(nested, depth + 1))
                 {
                     return true;
                 }

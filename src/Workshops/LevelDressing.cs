@@ -88,12 +88,16 @@ internal static class LevelDressing
         // space with this generator's rotation.
         var (prefab, position, rotation) = found;
 
-        // Only the model is kept: the copy loses its ZNetView and Teleport.
+        // Only the model is kept: the copy loses its ZNetView and Teleport. It is made from the
+        // door while that is inactive, so they never wake.
+        var wasActive = prefab.activeSelf;
+        prefab.SetActive(false);
         var instance = UnityEngine.Object.Instantiate(
             prefab,
             generator.position + generator.rotation * position,
             generator.rotation * rotation,
             generator);
+        prefab.SetActive(wasActive);
         // includeInactive also strips teleports and views from disabled children.
         foreach (var component in instance.GetComponentsInChildren<Component>(includeInactive: true))
         {
@@ -134,6 +138,7 @@ internal static class LevelDressing
                 .FirstOrDefault(t => t.transform.position.y > 1000f);
             if (copiedGenerator == null || exit == null)
             {
+                location.m_prefab.Release();
                 continue;
             }
 

@@ -36,8 +36,8 @@ public static class WorkshopLevels
         }
 
         var instance = UnityEngine.Object.Instantiate(generator, position, Quaternion.identity);
-        // The ZDO values are set before Generate, so the generator's Awake patch already sees
-        // them.
+        // The ZDO values are set before Generate. The generator's Awake patch reads them when the
+        // level is loaded again.
         var view = instance.GetComponent<ZNetView>().GetZDO();
         view.Set(LevelDepthKey, depth);
         view.Set(LevelThemeKey, theme.GeneratorPrefix);

@@ -44,6 +44,11 @@ public sealed class WorkshopStairs : MonoBehaviour, Hoverable, Interactable
         zdo.Set(TargetKey, target);
         zdo.Set(RootKey, root);
         zdo.Set(ThemeKey, theme.GeneratorPrefix);
+        // Awake ran inside Instantiate, before the kind was set.
+        if (!down)
+        {
+            instance.GetComponent<WorkshopStairs>().AddEntranceWall();
+        }
         if (ghost)
         {
             ZNetView.FinishGhostInit();

@@ -179,7 +179,7 @@ public static class GameHost
         }
         Net("piece_magetable", typeof(Piece), typeof(CraftingStation)).GetComponent<CraftingStation>().m_name = "$piece_magetable";
         var fire = Net("fire_pit", typeof(Piece), typeof(EffectArea), typeof(BoxCollider));
-        fire.GetComponent<EffectArea>().m_type = EffectArea.Type.Burning | EffectArea.Type.Heat | EffectArea.Type.Fire;
+        fire.GetComponent<EffectArea>().m_type = EffectArea.Type.Heat | EffectArea.Type.Fire;
         (fire.GetComponent<BoxCollider>().size, fire.GetComponent<BoxCollider>().isTrigger) = (new Vector3(5f, 3f, 5f), true);
         Net("wood_roof", typeof(Piece), typeof(BoxCollider)).GetComponent<BoxCollider>().size = new Vector3(12f, 0.2f, 12f);
         var runestone = Engine.Asset("Runestone_BlackForest", typeof(RuneStone), typeof(StaticPhysics), typeof(Rigidbody), typeof(MeshRenderer));
@@ -222,7 +222,6 @@ public static class GameHost
             interior.transform.localPosition = new Vector3(0f, 5000f, 0f);
             var exit = Child(place, "exit", new Transform(), typeof(ZNetView), typeof(Teleport), typeof(MeshRenderer));
             exit.transform.localPosition = new Vector3(0f, 5000.5f, -8f);
-            exit.SetActive(false);
             locations.Add(new ZoneSystem.ZoneLocation { m_prefabName = location, m_prefab = new SoftReference<GameObject>(place) });
         }
         return locations;

@@ -31,6 +31,7 @@ public struct SoftReference<T> where T : UnityEngine.Object
     public readonly bool IsValid => m_source != null;
     public T Asset { get; private set; }
     public void Load() => Asset = m_source;
+    public void Release() => Asset = null;
 }
 
 public sealed class ZoneSystem : MonoBehaviour
@@ -277,7 +278,6 @@ public sealed class EffectArea : MonoBehaviour
     {
         Heat = 1,
         Fire = 2,
-        Burning = 8,
     }
 
     private static readonly List<EffectArea> s_allAreas = new();

@@ -50,6 +50,7 @@ public sealed class WorkshopTests : InGame
             Assert.Equal(depth - 1, Levels().Length);
             AssertNear(FloorBelow(level.transform.position) + Vector3.up * 0.3f, Player.transform.position);
             var up = Stairs(Up, depth);
+            Assert.Contains(up.transform.Cast<Transform>(), t => t.name == "CC_EntranceWall");
             Assert.StartsWith($"Way back to level {depth - 1}\n", up.GetHoverText());
             Use(up);
             Assert.InRange(Vector3.Distance(above.transform.position, Player.transform.position), 1f, 2f);
@@ -228,6 +229,9 @@ public sealed class WorkshopTests : InGame
         var door = level.GetComponentsInChildren<MeshRenderer>().Single();
         Assert.True(door.gameObject.activeInHierarchy);
         AssertNear(position + new Vector3(0f, 0.5f, -8f), door.transform.position);
+        // The copy never woke, so it left no network object behind.
+        Assert.DoesNotContain(HarmonyLib.Traverse.Create(ZDOMan.instance).Field<System.Collections.Generic.List<ZDO>>("objects").Value,
+            zdo => Vector3.Distance(zdo.GetPosition(), door.transform.position) < 0.01f);
         Assert.Empty(level.GetComponentsInChildren<Teleport>(includeInactive: true));
         Assert.Same(level.GetComponent<ZNetView>(), level.GetComponentsInChildren<ZNetView>(includeInactive: true).Single());
     }
