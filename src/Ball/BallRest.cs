@@ -113,17 +113,18 @@ public sealed class BallRest : MonoBehaviour
     private static void ClearExpiredPending(ItemDrop drop)
     {
         var data = drop.m_itemData.m_customData;
-        if (!data.TryGetValue("creaturescatch.pending", out var raw))
+        if (!data.TryGetValue(PendingCatch.Key, out var raw))
         {
             return;
         }
 
-        // The expiry limit of 5 is checked against ZNet time, which is in seconds.
-        if (PendingCatch.IsExpired(CatchNetwork.StartedAt(raw), ZNet.instance.GetTimeSeconds(), 5d))
+        // The expiry limit is checked against ZNet time, which is in seconds.
+        if (PendingCatch.IsExpired(CatchNetwork.StartedAt(raw), ZNet.instance.GetTimeSeconds(),
+                CatchNetwork.PendingTimeoutSeconds))
         {
             // The tag is removed and saved before the network is told, so the ball is already
             // unclaimed when that report goes out.
-            data.Remove("creaturescatch.pending");
+            data.Remove(PendingCatch.Key);
             ItemDropAccess.Save(drop);
             CatchNetwork.OnPendingExpired(raw);
         }

@@ -20,7 +20,7 @@ namespace CreaturesCatch.Catching
         /// Custom-data key on the thrown ball whose value is the request id. It ties a ball in the
         /// world back to its entry in Requests.
         /// </summary>
-        private const string PendingKey = "creaturescatch.pending";
+        private const string PendingKey = PendingCatch.Key;
 
         /// <summary>
         /// Set on the creature's ZDO once it is caught, so a later request that still reaches it is
@@ -156,7 +156,7 @@ namespace CreaturesCatch.Catching
             var expired = new List<string>();
             foreach (var entry in Requests)
             {
-                if (PendingCatch.IsExpired(entry.Value.StartedAt, now, 120d))
+                if (PendingCatch.IsExpired(entry.Value.StartedAt, now, PendingCatch.ForgetAfterSeconds))
                 {
                     expired.Add(entry.Key);
                 }
@@ -338,7 +338,7 @@ namespace CreaturesCatch.Catching
             // Spawn is refused when there is no scene, prefab or local player. The contents are
             // then only logged.
             var prefab = ZNetScene.instance != null
-                ? ZNetScene.instance.GetPrefab("CC_CaptureBall")
+                ? ZNetScene.instance.GetPrefab(CaptureBallItem.ItemName)
                 : null;
             var drop = prefab != null ? prefab.GetComponent<ItemDrop>() : null;
 

@@ -57,7 +57,7 @@ namespace CreaturesCatch.Loot
             starDropChancePerStar = config.Bind(
                 "Loot",
                 "StarDropChancePerStar",
-                2f,
+                DefaultStarDropChancePerStar,
                 new ConfigDescription(
                     "Percent chance per star that a starred enemy drops a capture ball.",
                     new AcceptableValueRange<float>(0f, 100f),
@@ -188,8 +188,7 @@ namespace CreaturesCatch.Loot
     {
         public static GameObject Get()
         {
-            // This name must match the registered capture-ball prefab.
-            return ZNetScene.instance != null ? ZNetScene.instance.GetPrefab("CC_CaptureBall") : null;
+            return ZNetScene.instance != null ? ZNetScene.instance.GetPrefab(CreaturesCatch.Ball.CaptureBallItem.ItemName) : null;
         }
     }
 

@@ -14,10 +14,6 @@ public static class GuardianConfig
     /// A multiplier of 1 leaves a guardian's health and damage as the prefab has them.
     /// </summary>
     private const float DefaultMultiplier = 1f;
-    /// <summary>
-    /// This value is also the upper bound of both multiplier ranges in Bind, so changing it moves
-    /// those caps as well.
-    /// </summary>
     private const float DefaultRoamRadius = 10f;
 
     private static ConfigEntry<float> healthMultiplier;
@@ -38,13 +34,13 @@ public static class GuardianConfig
         healthMultiplier = config.Bind("Guardians", "HealthMultiplier", DefaultMultiplier,
             new ConfigDescription(
                 "Max health multiplier for guardians (released non-tameable creatures).",
-                new AcceptableValueRange<float>(0.1f, DefaultRoamRadius),
+                new AcceptableValueRange<float>(0.1f, 10f),
                 new ConfigurationManagerAttributes { IsAdminOnly = true }));
 
         damageMultiplier = config.Bind("Guardians", "DamageMultiplier", DefaultMultiplier,
             new ConfigDescription(
                 "Damage multiplier for guardians.",
-                new AcceptableValueRange<float>(0.1f, DefaultRoamRadius),
+                new AcceptableValueRange<float>(0.1f, 10f),
                 new ConfigurationManagerAttributes { IsAdminOnly = true }));
 
         // Accepted range 2 to 50 meters. RoamRange still keeps a smaller prefab wander range.

@@ -71,7 +71,7 @@ internal static class WorkshopBottom
             chest = WorkshopPrefabs.Prefab(FallbackChest);
         }
 
-        var ball = WorkshopPrefabs.Prefab("CC_CaptureBall");
+        var ball = WorkshopPrefabs.Prefab(CaptureBallItem.ItemName);
         if (chest == null || ball == null || !ball.TryGetComponent<ItemDrop>(out var ballDrop))
         {
             Jotunn.Logger.LogError("Workshops: Sigrun's chest or the ball prefab not found");

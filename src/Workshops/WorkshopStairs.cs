@@ -26,7 +26,7 @@ public sealed class WorkshopStairs : MonoBehaviour, Hoverable, Interactable
 
     public static void Spawn(Vector3 position, Quaternion rotation, bool down, int depth, Vector3 target, Vector3 root, WorkshopTheme theme, bool ghost = false)
     {
-        var prefab = WorkshopPrefabs.Prefab("CC_SigrunStairs");
+        var prefab = WorkshopPrefabs.Prefab(WorkshopPrefabs.StairsName);
         if (prefab == null)
         {
             return;
