@@ -49,11 +49,11 @@ public sealed class Plugin : BaseUnityPlugin
     private static void AddTranslations()
     {
         var loc = LocalizationManager.Instance.GetLocalization();
-        var text = "English";
+        var language = "English";
         // AddTranslation takes the language name by ref. Each call gets its own copy of the shared
         // string table.
-        loc.AddTranslation(ref text, new Dictionary<string, string>(English));
-        text = "Polish";
-        loc.AddTranslation(ref text, new Dictionary<string, string>(Polish));
+        loc.AddTranslation(ref language, new Dictionary<string, string>(English));
+        language = "Polish";
+        loc.AddTranslation(ref language, new Dictionary<string, string>(Polish));
     }
 }

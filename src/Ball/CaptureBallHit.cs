@@ -160,10 +160,10 @@ internal static class CaptureBallHit
 
         // Creatures that cannot be tamed are released as guardians, and only they count
         // against the guardian limit.
-        bool capture = prefab.GetComponent<Tameable>() == null;
+        bool becomesGuardian = prefab.GetComponent<Tameable>() == null;
         var decision = ReleaseRules.Decide(anchored, now, ReleaseConfig.CooldownSeconds,
-            becomesGuardian: capture,
-            guardiansNearby: capture ? Guardians.CountNear(position, ReleaseConfig.GuardianRadius) : 0,
+            becomesGuardian,
+            guardiansNearby: becomesGuardian ? Guardians.CountNear(position, ReleaseConfig.GuardianRadius) : 0,
             ReleaseConfig.GuardianLimit);
         if (decision.Block == ReleaseBlock.Cooldown)
         {
@@ -187,7 +187,7 @@ internal static class CaptureBallHit
         var character = spawned.GetComponent<Character>();
         if (character != null)
         {
-            if (capture)
+            if (becomesGuardian)
             {
                 Guardians.Mark(character);
                 // Level must be set before health, or a leveled-up maximum is clamped

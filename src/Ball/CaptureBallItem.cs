@@ -106,13 +106,13 @@ public static class CaptureBallItem
         flight.m_spawnOnWearNTear = true;
         shared.m_attack.m_attackProjectile = projectile;
 
-        var flightZ = projectile.GetComponent<ZNetView>();
-        if (flightZ != null)
+        var flightView = projectile.GetComponent<ZNetView>();
+        if (flightView != null)
         {
-            Jotunn.Logger.LogInfo($"Capture ball projectile: persistent {flightZ.m_persistent}, "
-                + $"type {flightZ.m_type}, distant {flightZ.m_distant}");
+            Jotunn.Logger.LogInfo($"Capture ball projectile: persistent {flightView.m_persistent}, "
+                + $"type {flightView.m_type}, distant {flightView.m_distant}");
             // A thrown ball is short-lived, so it is kept out of the world save.
-            flightZ.m_persistent = false;
+            flightView.m_persistent = false;
         }
         projectile.AddComponent<BallFlightLog>();
         PrefabManager.Instance.AddPrefab(new CustomPrefab(projectile, false));

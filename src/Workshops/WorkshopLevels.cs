@@ -38,9 +38,9 @@ public static class WorkshopLevels
         var instance = UnityEngine.Object.Instantiate(generator, position, Quaternion.identity);
         // The ZDO values are set before Generate. The generator's Awake patch reads them when the
         // level is loaded again.
-        var view = instance.GetComponent<ZNetView>().GetZDO();
-        view.Set(LevelDepthKey, depth);
-        view.Set(LevelThemeKey, theme.GeneratorPrefix);
+        var zdo = instance.GetComponent<ZNetView>().GetZDO();
+        zdo.Set(LevelDepthKey, depth);
+        zdo.Set(LevelThemeKey, theme.GeneratorPrefix);
         // Registered at once, so placing the next level skips this zone.
         LevelRegistry.Register(position, depth, theme);
 
