@@ -72,7 +72,7 @@ namespace CreaturesCatch.Catching
         {
             return Requests.TryGetValue(requestId, out var pending)
                 ? pending.StartedAt
-                : (double?)null;
+                : null;
         }
 
         /// <summary>

@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using System.Runtime.CompilerServices;
 
 namespace CreaturesCatch.Catching
 {
@@ -40,7 +39,7 @@ namespace CreaturesCatch.Catching
         float Chance,
         bool BallBroke);
 
-    /// <summary>_The catch decision, with no Unity dependency_</summary>
+    /// <summary>The catch decision, with no Unity dependency.</summary>
     public static class CatchRules
     {
         /// <summary>

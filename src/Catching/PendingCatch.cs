@@ -15,7 +15,7 @@ namespace CreaturesCatch.Catching
     {
         public const string Key = "creaturescatch.pending";
 
-        /// <summary>_Long enough to outlast a slow ping, short enough that a lost reply cannot matter_</summary>
+        /// <summary>Long enough to outlast a slow ping, short enough that a lost reply cannot matter.</summary>
         public const double ForgetAfterSeconds = 120;
 
         /// <summary>

@@ -116,7 +116,7 @@ public static class StairsScreen
             _overlay.SetActive(true);
             if (_label != null)
             {
-                _label!.text = _text;
+                _label.text = _text;
             }
         }
     }
